@@ -1,0 +1,646 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Velberel.UI.Models;
+using Velberel.UI.Services;
+using System.Linq;
+
+namespace Velberel.UI.ViewModels;
+
+public sealed partial class SubscriptionViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Reads screen bounds and minimises the main window before capturing, so the client's own
+    /// window does not cover a QR code. The window is restored and activated whatever the scan
+    /// result, including when the scan throws.
+    /// </summary>
+    [RelayCommand]
+    public async Task ScanQrScreenAsync()
+    {
+        try
+        {
+            var screens = new System.Collections.Generic.List<(int x, int y, int w, int h)>();
+            if (Avalonia.Application.Current?.ApplicationLifetime
+                is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desk
+                && desk.MainWindow is { } hide)
+            {
+                foreach (Avalonia.Platform.Screen sc in hide.Screens.All)
+                    screens.Add((sc.Bounds.X, sc.Bounds.Y, sc.Bounds.Width, sc.Bounds.Height));
+                hide.WindowState = Avalonia.Controls.WindowState.Minimized;
+                // Gives the window manager time to finish minimising before capture. Without this
+                // pause the capture can still contain the window.
+                await Task.Delay(400);
+            }
+            string? text = null;
+            // The scan runs off the UI thread. If the main window was missing, the screen list is
+            // empty and ScanScreens receives zero entries.
+            try { text = await Task.Run(() => QrScanner.ScanScreens(screens)); }
+            finally
+            {
+                // Looks the main window up again instead of reusing the earlier one, so restoring
+                // still works when the first check found no window.
+                if (Avalonia.Application.Current?.ApplicationLifetime
+                    is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime d2
+                    && d2.MainWindow is { } show)
+                { show.WindowState = Avalonia.Controls.WindowState.Normal; show.Activate(); }
+            }
+            if (string.IsNullOrEmpty(text)) { Fail(Loc.T("sub.qr.none")); return; }
+            await AddAsync(text);
+        }
+        catch (Exception ex) { Fail(ex.Message); }
+    }
+
+    /// <summary>
+    /// Probes for a camera once per view-model lifetime. The flag is set before the probe starts,
+    /// so repeated calls never start a second probe.
+    /// </summary>
+    public void EnsureCameraChecked()
+    {
+        if (_cameraChecked) return;
+        _cameraChecked = true;
+        _ = Task.Run(async () =>
+        {
+            bool has = await CameraQrScanner.HasCameraAsync();
+            // HasCamera is a bound property, so the result is posted back to the UI thread from
+            // the background task.
+            Dispatcher.UIThread.Post(() => HasCamera = has);
+        });
+    }
+
+    [RelayCommand]
+    public async Task ScanQrCameraAsync()
+    {
+        // The camera dialog needs an owner window. Without a desktop lifetime or main window the
+        // command returns quietly and shows no message.
+        if (Avalonia.Application.Current?.ApplicationLifetime
+            is not Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop
+            || desktop.MainWindow is not { } owner) return;
+        try
+        {
+            var window = new Views.CameraQrWindow();
+            var text = await window.ShowDialog<string?>(owner);
+            // A null or empty result means the dialog was closed without a code, and that is not
+            // treated as an error.
+            if (string.IsNullOrEmpty(text)) return;
+            await AddAsync(text);
+        }
+        catch (Exception ex) { Fail(ex.Message); }
+    }
+
+    /// <summary>
+    /// Puts the text on the page and also shows it as a toast, so the user still sees it after the
+    /// page has closed.
+    /// </summary>
+    private void Fail(string text)
+    {
+        Message = text;
+        Main.ToastText = text;    // и тост тоже — страницу часто закрывает
+    }
+
+    [RelayCommand]
+    public async Task ImportQrFileAsync()
+    {
+        string path = await WindowsIntegration.PickFileAsync(Loc.T("sub.qr.file"), Loc.T("files.images"), "*.png", "*.jpg", "*.jpeg", "*.bmp", "*.webp");
+        if (string.IsNullOrEmpty(path)) return;
+        try
+        {
+            string text = await Task.Run(() => QrScanner.ScanFile(path));
+            if (string.IsNullOrEmpty(text)) { Fail(Loc.T("sub.qr.none")); return; }
+            await AddAsync(text);
+        }
+        catch (Exception ex) { Message = ex.Message; }
+    }
+
+    [RelayCommand]
+    public async Task ImportFileAsync()
+    {
+        string path = await WindowsIntegration.PickFileAsync(Loc.T("sub.import"), Loc.T("files.conf"), "*.conf", "*.txt", "*.*");
+        if (string.IsNullOrEmpty(path)) return;
+        try
+        {
+            // Clears any previous message before the import starts. Busy is reset in finally on
+            // every path.
+            Busy = true; Message = "";
+            string text = await System.IO.File.ReadAllTextAsync(path);
+            // The file name without its extension becomes the subscription's display name, so
+            // "work.conf" gives "work".
+            string name = System.IO.Path.GetFileNameWithoutExtension(path);
+            await Main.Core.ImportSubscriptionAsync(text, name);
+            await Main.ReloadAsync();
+            // страницу могли пересоздать при обновлении списка — подтягиваем сохранённое
+            await LoadInfoAsync();
+        }
+        catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
+        catch (System.IO.IOException ex) { Message = ex.Message; }
+        finally { Busy = false; }
+    }
+
+    [RelayCommand]
+    private async Task RemoveAsync()
+    {
+        if (Main.ActiveSubscription == null) return;
+        try
+        {
+            await Main.Core.RemoveAsync(Main.ActiveSubscription.Id);
+            await Main.ReloadAsync();
+            // Runs only after a successful remove and reload. If the core call fails, the shown
+            // info stays as it was.
+            ClearInfo();
+        }
+        catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
+    }
+
+    private void ClearInfo()
+    {
+        // Resets every URL and text field to empty, not null, so bindings and IsNullOrEmpty checks
+        // stay consistent.
+        StatusText = ExpiresText = DevicesText = TrafficText = ReferralLink = ClaimUrl = CabinetUrl = SupportUrl = BotUrl = SiteUrl = "";
+        ClearDevices();
+        // Forgetting which subscription the info belongs to makes the next LoadInfoAsync and
+        // OpenCabinetAsync fetch again.
+        _infoFor = null;
+        Tariffs.Clear(); Providers.Clear();
+        RenewAvailable = false; Qr = null;
+    }
+
+    [RelayCommand]
+    public async Task LoadInfoAsync()
+    {
+        // These two loads are started and not awaited. They run alongside the rest of this method.
+        LoadTelegramAsync();
+        LoadPendingCheckoutAsync();
+        var sub = Main.ActiveSubscription;
+        // With no active subscription the page goes straight to the add panel.
+        if (sub == null) { ClearInfo(); ShowAddPanel = true; await EnsurePurchaseModeAsync(); return; }   // 0 подписок — сразу добавление
+        IsLocal = sub.Local;
+        // Old info is cleared only when the subscription changes. Reloading the same one keeps the
+        // values shown so far, so the page does not blink.
+        if (_infoFor != sub.Id) ClearInfo();
+        _infoFor = sub.Id;
+        // Local subscriptions have no remote panel. Only a status line is shown and no request is
+        // made.
+        if (sub.Local) { StatusText = Loc.T("sub.local"); await EnsurePurchaseModeAsync(); return; }
+        IsOurs = sub.Ours;
+        // Saved metadata fills the page first, and Apply later overwrites it with live data for
+        // the client's own subscriptions.
+        ApplyMeta(sub);
+        if (!sub.Ours) { await EnsurePurchaseModeAsync(); return; }
+        try
+        {
+            Busy = true;
+            var info = await Main.Core.InfoAsync(sub.Id, string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
+            Apply(info);
+        }
+        catch (Services.CoreException ex)
+        {
+            // A missing subscription on the server is not reported to the user. The saved metadata
+            // stays on screen.
+            if (ex.Code != "http_404" && ex.Code != "subscription.not_found")
+                Message = Loc.Error(ex.Code, ex.Message);
+        }
+        finally { Busy = false; }
+        // Runs on both success and failure, after Busy has been reset.
+        await EnsurePurchaseModeAsync();
+    }
+
+    /// <summary>Статус/даты — уже из сохранённых метаданных подписки, без запросов в панель.</summary>
+    private void ApplyMeta(SubscriptionView sub)
+    {
+        var meta = sub.Meta;
+        StatusText = Loc.T(sub.IsExpired ? "sub.status.expired" : "sub.status.active");
+        if (meta == null) return;
+        var ui = meta.Userinfo;
+        if (ui != null)
+        {
+            if (ui.Expire is { } exp)
+            {
+                var left = exp - DateTimeOffset.Now;
+                // Floor rounds toward the past, so 1.9 days left shows 1, and −0.1 days gives −1,
+                // which hides the count.
+                long days = (long)Math.Floor(left.TotalDays);
+                ExpiresText = exp.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy")
+                              + (days >= 0 ? $" ({Loc.T("connect.days_left")}: {days})" : "");
+            }
+            TrafficText = "↑ " + MainViewModel.Human(ui.Upload) + "  ↓ " + MainViewModel.Human(ui.Download)
+                          + (ui.Total > 0 ? "  / " + MainViewModel.Human(ui.Total) : "");
+        }
+        if (!sub.Ours)
+        {
+            // Falls back to the subinfo button link when no web page URL is present.
+            SiteUrl = string.IsNullOrEmpty(meta.WebPageUrl) ? meta.SubInfo?.ButtonLink ?? "" : meta.WebPageUrl;
+            // The support link is dropped when it matches the site link, so the same URL never
+            // appears twice.
+            SupportUrl = meta.SupportUrl is { Length: > 0 } s && s != SiteUrl ? s : "";
+            return;
+        }
+        // Fields are only overwritten with non-empty values, so anything set earlier is kept when
+        // the metadata lacks a key.
+        if (!string.IsNullOrEmpty(meta.WebPageUrl)) CabinetUrl = meta.WebPageUrl;
+        if (!string.IsNullOrEmpty(meta.SupportUrl)) SupportUrl = meta.SupportUrl;
+        var sub_info = meta.SubInfo;
+        // The button link is used as the cabinet link only when no web page URL has filled it.
+        if (sub_info?.ButtonLink is { Length: > 0 } link && string.IsNullOrEmpty(CabinetUrl))
+            CabinetUrl = link;
+    }
+
+    private void Apply(JsonElement info)
+    {
+        string status = JsonExt.Str(info, "status");
+        StatusText = Loc.T(status == "expired" ? "sub.status.expired" : "sub.status.active");
+
+        // A non-number or missing days_left leaves days null, and then no count is added.
+        long? days = info.TryGetProperty("days_left", out var dj) && dj.ValueKind == JsonValueKind.Number ? dj.GetInt64() : null;
+        string expires = JsonExt.Str(info, "expires_at");
+        // A timestamp without an offset is read as UTC. If it cannot be parsed, the raw string is
+        // shown unchanged.
+        ExpiresText = (DateTimeOffset.TryParse(expires, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var dto)
+            ? dto.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy")
+            : expires) + (days == null ? "" : $" ({Loc.T("connect.days_left")}: {days})");
+
+        DevicesText = JsonExt.Obj(info, "devices") is { } dev
+            ? JsonExt.Num(dev, "used").ToString()
+            : "";
+        // Traffic text is replaced only when the response has a traffic object. Otherwise the text
+        // from the metadata stays.
+        if (JsonExt.Obj(info, "traffic") is { } tr)
+            TrafficText = "↑ " + MainViewModel.Human(JsonExt.Num(tr, "upload")) + "  ↓ " + MainViewModel.Human(JsonExt.Num(tr, "download"));
+
+        CabinetUrl = JsonExt.Str(info, "subscription_url");
+        SupportUrl = JsonExt.Str(info, "support_url");
+        BotUrl = JsonExt.Str(info, "bot_url");
+        ReferralLink = JsonExt.Obj(info, "referral") is { } refj && JsonExt.Bool(refj, "available")
+            ? JsonExt.Str(refj, "link") : "";
+        ClaimUrl = JsonExt.Obj(info, "claim") is { } claim && JsonExt.Bool(claim, "available")
+            ? JsonExt.Str(claim, "url") : "";
+
+        // Lists are rebuilt on every Apply, even when the response has no renew block, which
+        // leaves them empty.
+        Tariffs.Clear(); Providers.Clear();
+        if (JsonExt.Obj(info, "renew") is { } renew)
+        {
+            RenewAvailable = JsonExt.Bool(renew, "available");
+            foreach (var o in JsonExt.Arr(renew, "options"))
+            {
+                string id = JsonExt.Str(o, "tariff_code");
+                Tariffs.Add(new Option(id, JsonExt.Str(o, "title", id), PriceRub(o), 0));
+            }
+            foreach (var pv in JsonExt.Arr(renew, "providers"))
+            {
+                double comm = pv.TryGetProperty("commission_pct", out var cp) && cp.ValueKind == JsonValueKind.Number ? cp.GetDouble() : 0;
+                Providers.Add(new Option(JsonExt.Str(pv, "code"), JsonExt.Str(pv, "title", JsonExt.Str(pv, "code")), 0, comm));
+            }
+            // Keeps the user's current choice. An existing selection is never replaced, only a
+            // null one.
+            Tariff ??= Tariffs.FirstOrDefault();
+            Provider ??= Providers.FirstOrDefault();
+            long disc = JsonExt.Num(renew, "discount_percent");
+            DiscountText = disc > 0 ? $"−{disc}% ({JsonExt.Str(renew, "discount_source")})" : "";
+            PromoMessage = JsonExt.Str(renew, "promo_message");
+        }
+    }
+
+    [RelayCommand]
+    private async Task ApplyPromoAsync()
+    {
+        await LoadInfoAsync();   // скидка пересчитывается по актуальному промо
+    }
+
+    [RelayCommand]
+    private async Task RenewAsync()
+    {
+        var sub = Main.ActiveSubscription;
+        if (sub == null || Tariff == null || Provider == null) return;
+        try
+        {
+            Busy = true;
+            var res = await Main.Core.RenewStartAsync(sub.Id, Tariff.Code, Provider.Code,
+                string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
+            _paymentId = JsonExt.Str(res, "payment_id");
+            string url = JsonExt.Str(res, "checkout_url");
+            if (!string.IsNullOrEmpty(url)) OpenPayment(url, Loc.T("sub.renew"));
+            PaymentStatus = Loc.T("sub.renew.waiting");
+            // Polling is started and not awaited, so Busy turns off right after the window opens.
+            _ = PollPaymentAsync(sub.Id, _paymentId);
+        }
+        catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
+        finally { Busy = false; }
+    }
+
+    private void OpenPayment(string url, string title)
+    {
+        try
+        {
+            if (Avalonia.Application.Current?.ApplicationLifetime
+                is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime d
+                && d.MainWindow is { } owner)
+            {
+                _paymentWindow = new Views.PaymentWindow(url, title);
+                // Drops the reference when the window closes, so MarkPaid is not called on a
+                // closed window.
+                _paymentWindow.Closed += (_, _) => _paymentWindow = null;
+                _paymentWindow.Show(owner);
+                return;
+            }
+        }
+        catch (Exception) { /* нет хоста WebView2 (Windows 7) — внешний браузер */ }
+        WindowsIntegration.OpenUrl(url);
+    }
+
+    private async Task PollPaymentAsync(string subId, string paymentId)
+    {
+        // NewWait creates the cancellation token for this poll. The renew target and its expired
+        // state are captured before the first wait.
+        var ct = NewWait(); Waiting = true;
+        string targetId = RenewTargetId;
+        bool wasExpired = WasExpiredMe(targetId);
+        try
+        {
+            // 180 polls 5 seconds apart give up after about 15 minutes.
+            for (int i = 0; i < 180 && !ct.IsCancellationRequested; i++)
+            {
+                await Task.Delay(5000, ct);
+                try
+                {
+                    var st = await Main.Core.RenewStatusAsync(subId, paymentId);
+                    if (JsonExt.Bool(st, "paid"))
+                    {
+                        _paymentWindow?.MarkPaid();
+                        PaymentStatus = Loc.T("sub.renew.paid");
+                        await Main.ReloadAsync();
+                        await LoadInfoAsync();   // обновит дату срока
+                        await EnableAutoRenewAfterManualRenewAsync(targetId, wasExpired);
+                        return;
+                    }
+                }
+                catch (Services.CoreException) { /* временно не готово */ }
+            }
+        }
+        catch (OperationCanceledException) { }
+        finally { Waiting = false; }
+        // Reached on timeout or cancel, not after a payment, because that path returns early.
+        PaymentStatus = "";
+    }
+
+    [RelayCommand]
+    private async Task BuyAsync()
+    {
+        if (Tariff == null || Provider == null) { BuyMessage = Loc.T("sub.buy.pick"); return; }
+        // Without a linked Telegram account an email is required. Only a loose check is made: it
+        // must contain "@" and be at least 5 characters after trimming.
+        if (!TgLinked && (!BuyEmail.Contains('@') || BuyEmail.Trim().Length < 5))
+        {
+            BuyMessage = Loc.T("sub.buy.email_required");
+            return;
+        }
+        try
+        {
+            Busy = true;
+            JsonElement res;
+            if (TgLinked)
+            {
+                // Country is sent only for the AWG protocol.
+                res = await Main.Core.MeCheckoutAsync(Tariff.Code, Provider.Code,
+                    string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim(),
+                    protocol: BuyAwg ? "awg" : "vless", country: BuyAwg ? BuyCountry?.Code : null);
+            }
+            else
+            {
+                res = await Main.Core.CheckoutStartAsync(Tariff.Code, Provider.Code, BuyEmail.Trim(),
+                    string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
+            }
+            string url = JsonExt.Str(res, "checkout_url");
+            if (!string.IsNullOrEmpty(url)) OpenPayment(url, Loc.T("sub.buy.title"));
+
+            BuyMessage = Loc.T("sub.buy.waiting");
+            CheckoutPending = true;
+            // Busy is cleared before polling starts, so the page stays usable while the checkout
+            // is pending.
+            Busy = false;
+            string orderId = JsonExt.Str(res, "order_id");
+            _ = PollCheckoutAsync(orderId);
+        }
+        catch (Services.CoreException ex) { BuyMessage = Loc.Error(ex.Code, ex.Message); }
+        finally { Busy = false; }
+    }
+
+    [RelayCommand]
+    private async Task LoadOfferAsync()   // вход в покупку: подтянуть тарифы/цены/скидку по текущему промо
+    {
+        try
+        {
+            var offer = await Main.Core.CheckoutOfferAsync(string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
+            Tariffs.Clear(); Providers.Clear();
+            // Accepts tariffs under either "options" or "tariffs" and under either "tariff_code"
+            // or "code", and merges both lists.
+            foreach (var o in JsonExt.Arr(offer, "options").Concat(JsonExt.Arr(offer, "tariffs")))
+                Tariffs.Add(new Option(JsonExt.Str(o, "tariff_code", JsonExt.Str(o, "code")),
+                    JsonExt.Str(o, "title", JsonExt.Str(o, "tariff_code")), PriceRub(o), 0));
+            foreach (var pv in JsonExt.Arr(offer, "providers"))
+            {
+                double comm = pv.TryGetProperty("commission_pct", out var cp) && cp.ValueKind == JsonValueKind.Number ? cp.GetDouble() : 0;
+                Providers.Add(new Option(JsonExt.Str(pv, "code"), JsonExt.Str(pv, "title", JsonExt.Str(pv, "code")), 0, comm));
+            }
+            long disc = JsonExt.Num(offer, "discount_percent");
+            DiscountText = disc > 0 ? $"−{disc}%" : "";
+            PromoMessage = JsonExt.Str(offer, "promo_message");
+            // Unlike Apply, the selection is always reset to the first item, because the lists
+            // were rebuilt.
+            Tariff = Tariffs.FirstOrDefault();
+            Provider = Providers.FirstOrDefault();
+        }
+        catch (Services.CoreException ex) { BuyMessage = Loc.Error(ex.Code, ex.Message); }
+    }
+
+    [RelayCommand]
+    private async Task TempKeyAsync()
+    {
+        try
+        {
+            Busy = true;
+            var res = await Main.Core.TrialStartAsync();
+            await Main.ReloadAsync();
+            // Ответ разный: «на сутки» (kind=day, days) или «на час» (kind=hour, без дней).
+            if (JsonExt.Str(res, "kind") == "hour")
+            {
+                Message = Loc.T("sub.trial.hour");
+            }
+            else
+            {
+                // A missing or non-integer "days" gives 0, and then a generic "added" message is
+                // shown.
+                int days = res.TryGetProperty("days", out var dj) && dj.TryGetInt32(out int d) ? d : 0;
+                Message = days > 0 ? string.Format(Loc.T("sub.trial.ok"), days) : Loc.T("sub.trial.added");
+            }
+            await LoadInfoAsync();
+        }
+        catch (Services.CoreException ex)
+        {
+            Message = ex.Code == "rate_limited" ? Loc.T("err.tempkey.rate_limited") : Loc.Error(ex.Code, ex.Message);
+        }
+        finally { Busy = false; }
+    }
+
+    [RelayCommand]
+    private async Task ShowQrAsync()
+    {
+        var sub = Main.ActiveSubscription;
+        if (sub == null) return;
+        try
+        {
+            var res = await Main.Core.QrAsync(sub.Id);
+            string b64 = JsonExt.Str(res, "png_base64");
+            if (string.IsNullOrEmpty(b64)) return;
+            // A malformed base64 string throws FormatException, and the CoreException catch here
+            // does not catch it.
+            using var ms = new System.IO.MemoryStream(Convert.FromBase64String(b64));
+            Qr = new Bitmap(ms);
+        }
+        catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
+    }
+
+    [RelayCommand]
+    private async Task OpenCabinetAsync()
+    {
+        // Loads info first when the loaded info belongs to another subscription, so the cabinet
+        // link is not stale.
+        if (_infoFor != Main.ActiveSubscription?.Id) await LoadInfoAsync();
+        if (!string.IsNullOrEmpty(CabinetUrl)) WindowsIntegration.OpenUrl(CabinetUrl);
+    }
+
+    [RelayCommand] private void OpenSupport() => WindowsIntegration.OpenUrl(SupportUrl);
+
+    [RelayCommand] private void OpenSite() => WindowsIntegration.OpenUrl(SiteUrl);
+
+    /// <summary>
+    /// Uses the built-in bot link when the server gave no bot URL.
+    /// </summary>
+    [RelayCommand] private void OpenBot() => WindowsIntegration.OpenUrl(string.IsNullOrEmpty(BotUrl) ? "https://t.me/example_vpn_bot" : BotUrl);
+
+    [RelayCommand] private void OpenClaim() => WindowsIntegration.OpenUrl(ClaimUrl);
+    
+
+    public ObservableCollection<DeviceRow> Devices { get; } = new();
+
+    public string DevicesButtonText => Loc.T(ShowDevices ? "devices.hide" : "devices.title");
+    public string DevicesHint => DevicesLimit > 0 ? string.Format(Loc.T("devices.hint"), DevicesLimit) : Loc.T("devices.hint.nolimit");
+    /// <summary>
+    /// The empty-state note appears only after a successful load, so a failed or running load never
+    /// shows "no devices".
+    /// </summary>
+    public bool ShowDevicesEmpty => DevicesLoaded && Devices.Count == 0 && !DevicesBusy;
+
+    [RelayCommand]
+    private void ToggleDevices() => ShowDevices = !ShowDevices;
+
+    private void ClearDevices()
+    {
+        Devices.Clear();
+        DevicesLimit = 0;
+        DevicesMessage = "";
+        DevicesLoaded = false;
+        ShowDevices = false;
+    }
+
+    /// <summary>Список устройств активной подписки с её лимитом.</summary>
+    public async Task LoadDevicesAsync()
+    {
+        var sub = Main.ActiveSubscription;
+        if (sub == null || sub.Local) return;
+        try
+        {
+            DevicesBusy = true;
+            DevicesMessage = "";
+            var info = await Main.Core.DevicesAsync(sub.Id);
+            Devices.Clear();
+            foreach (var d in JsonExt.Arr(info, "devices"))
+                Devices.Add(new DeviceRow(this, JsonExt.Str(d, "hwid"),
+                    JsonExt.Str(d, "device_model"), JsonExt.Str(d, "device_os"), JsonExt.Str(d, "device_os_ver"),
+                    FormatDate(JsonExt.Str(d, "last_seen")), JsonExt.Bool(d, "this_device")));
+            DevicesLimit = (int)JsonExt.Num(info, "limit");
+            DevicesText = JsonExt.Num(info, "device_count").ToString() + (DevicesLimit > 0 ? $" / {DevicesLimit}" : "");
+            // Пустой список после успешной загрузки — скрыв таблицу, явно сказать «устройств нет»,
+            // иначе кнопка просто исчезает и непонятно, работает ли вообще.
+            DevicesLoaded = true;
+            // The flag change alone does not notify this computed property, so it is raised here.
+            OnPropertyChanged(nameof(ShowDevicesEmpty));
+        }
+        catch (Services.CoreException ex) { DevicesMessage = Loc.Error(ex.Code, ex.Message); }
+        finally { DevicesBusy = false; }
+    }
+
+    private async Task UnbindDeviceAsync(DeviceRow row)
+    {
+        // Unbinding takes two clicks. The first click marks only this row as confirming and clears
+        // the mark on every other row.
+        if (!row.Confirming)
+        {
+            foreach (var r in Devices) r.Confirming = false;
+            row.Confirming = true;
+            DevicesMessage = row.ThisDevice ? Loc.T("devices.unbind.self") : string.Format(Loc.T("devices.unbind.confirm"), row.Title);
+            return;
+        }
+        var sub = Main.ActiveSubscription;
+        if (sub == null) return;
+        try
+        {
+            DevicesBusy = true;
+            DevicesMessage = "";
+            await Main.Core.DeviceUnbindAsync(sub.Id, row.Hwid);
+            DevicesMessage = string.Format(Loc.T("devices.unbound"), row.Title);
+            // Reloads the list so the count and rows match the server after unbinding.
+            await LoadDevicesAsync();
+        }
+        catch (Services.CoreException ex) { DevicesMessage = Loc.Error(ex.Code, ex.Message); }
+        finally { DevicesBusy = false; }
+    }
+
+    private string FormatDate(string iso)
+    {
+        if (!DateTimeOffset.TryParse(iso, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var dt)) return iso;
+        var local = dt.ToLocalTime();
+        return local.ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy");
+    }
+
+    /// <summary>
+    /// Computed texts depend on the language and the limit, so callers raise them after either
+    /// changes.
+    /// </summary>
+    public void RaiseDevicesTexts()
+    {
+        OnPropertyChanged(nameof(DevicesButtonText));
+        OnPropertyChanged(nameof(DevicesHint));
+    }
+
+
+    /// <summary>
+    /// Переключение протокола (VLESS↔AmneziaWG) доступно для своей действующей подписки (не local, не temp).
+    /// </summary>
+    public bool ShowProtocolSwitch =>
+        Main.ActiveSubscription is { } s && s.Ours && !s.Local && !s.Temp && !s.IsExpired && (s.IsAwg || s.Format == "vless");
+
+    /// <summary>Текущий протокол — что переключать.</summary>
+    public bool ProtoToVless => Main.ActiveSubscription?.IsAwg == true;
+    /// <summary>
+    /// Switching to AWG asks for a country first. Switching to VLESS needs no country.
+    /// </summary>
+    public bool ProtoNeedsCountry => !ProtoToVless;   // уже vless → сразу подтверждение, без страны
+
+    public string ProtoCurrentText => Loc.T(ProtoToVless ? "proto.switch.awg" : "proto.switch.vless");
+    public string ProtoHintText => Loc.T(ProtoToVless ? "proto.switch.to_vless.hint" : "proto.switch.to_awg.hint");
+    public string ProtoButtonText => ProtoSwitching ? Loc.T("proto.switch.working")
+        : ProtoConfirming ? Loc.T("proto.switch.confirm.ok")
+        : Loc.T(ProtoToVless ? "proto.switch.to_vless" : "proto.switch.to_awg");
+
+    /// <summary>
+    /// The switch to AWG stays disabled until a country is picked, and the whole switch is blocked
+    /// while a switch is already running.
+    /// </summary>
+    public bool ProtoCanSwitch => !ProtoSwitching && (ProtoToVless || ProtoCountry != null);
+}

@@ -1,0 +1,200 @@
+using System;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Velberel.UI.Models;
+using Velberel.UI.Services;
+
+namespace Velberel.UI.ViewModels;
+
+public sealed partial class SubscriptionViewModel : ViewModelBase
+{
+    public sealed partial record Country(string Code, string Flag, string Name)
+    {
+        /// <summary>
+        /// Without a flag, the title is just the name, with no leading space.
+        /// </summary>
+        public string Title => string.IsNullOrEmpty(Flag) ? Name : (Flag + " " + Name);
+
+        /// <summary>Без флага подставляем код страны.</summary>
+        public string FlagKey => string.IsNullOrEmpty(Flag) ? Code : Flag;
+
+    }
+
+    public sealed record Option(string Code, string RawTitle, double Price = 0, double Pct = 0)
+    {
+        public string Title => ApiText.Localize(RawTitle);
+
+    }
+
+    /// <summary>Устройство. Отвязка с подтверждением прямо в карточке.</summary>
+    public sealed partial class DeviceRow : ObservableObject
+    {
+        private readonly SubscriptionViewModel owner;
+        private readonly string model, os, osVersion, lastSeen;
+
+        public DeviceRow(SubscriptionViewModel owner, string hwid, string model, string os, string osVer,
+                         string lastSeen, bool thisDevice)
+        {
+            this.owner = owner;
+            this.model = model; this.os = os; osVersion = osVer; this.lastSeen = lastSeen;
+            Hwid = hwid;
+            ThisDevice = thisDevice;
+        }
+
+        public string Hwid { get; }
+        public bool ThisDevice { get; }
+
+        public string Title
+        {
+            get
+            {
+                // Empty parts are dropped so no stray separators appear. For example, model "Pixel
+                // 7", os "Android" and an empty version give "Pixel 7 · Android".
+                var osPart = string.Join(" ", new[] { os, osVersion }.Where(s => !string.IsNullOrEmpty(s)));
+                var t = string.Join(" · ", new[] { model, osPart }.Where(s => !string.IsNullOrEmpty(s)));
+                // When model and OS are both empty, the title falls back to the first eight Hwid
+                // characters. Math.Min keeps a shorter Hwid from throwing, and an empty Hwid
+                // yields an empty title.
+                return string.IsNullOrEmpty(t) ? Hwid[..Math.Min(8, Hwid.Length)] : t;
+            }
+        }
+
+        public string TitleWithMark => ThisDevice ? Title + "  · " + Loc.Instance.T("devices.this") : Title;
+
+        public string LastSeenText => string.IsNullOrEmpty(lastSeen) ? "" : Loc.Instance.T("devices.last_seen") + ": " + lastSeen;
+
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(ButtonText))]
+        private bool _confirming;
+
+        /// <summary>Подпись одной кнопки: первое нажатие — «Отвязать», второе — «Подтвердить»</summary>
+        public string ButtonText => Confirming ? Loc.Instance.T("devices.unbind.sure") : Loc.Instance.T("devices.unbind");
+
+        [RelayCommand]
+        private async Task UnbindAsync() => await owner.UnbindDeviceAsync(this);
+    }
+
+    /// <summary>Одна строка списка подписок со своим IsActive. Модель — SubscriptionView.</summary>
+    public sealed partial class SubscriptionRow : ObservableObject
+    {
+        private readonly SubscriptionViewModel owner;
+
+        public SubscriptionRow(SubscriptionViewModel owner, SubscriptionView view)
+        {
+            this.owner = owner;
+            View = view;
+        }
+
+        public SubscriptionView View { get; }
+
+        public string Name => View.DisplayName;
+        public string SubTitle => View.SubTitle;
+        public string FormatText => Loc.Instance.T("format." + View.Format);
+        /// <summary>
+        /// AWG rows leave the server count blank.
+        /// </summary>
+        public string ServersText => View.IsAwg ? "" : View.ServerCount.ToString();
+
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Dot))]
+        private bool _isActive;
+
+        public string Dot => IsActive ? "●" : "○";
+
+        [RelayCommand]
+        private async Task PickAsync() => await owner.PickAsync(View);
+
+        [RelayCommand]
+        private async Task RemoveAsync() => await owner.RemoveRowAsync(View);
+    }
+
+    /// <summary>Подписка аккаунта. Настройки живут на бэкенде, это только отражение.</summary>
+    public sealed partial class MeSubscription : ObservableObject
+    {
+        private readonly SubscriptionViewModel owner;
+
+        public MeSubscription(SubscriptionViewModel owner, string id, string name, string endsAt,
+                              bool available, string token, string format, string protocol, string status)
+        {
+            this.owner = owner;
+            Id = id;
+            Status = status;
+            Name = name;
+            EndsAt = endsAt;
+            AutoRenewAvailable = available;
+            Token = token;
+            Format = format;
+            Protocol = protocol;
+        }
+
+        public string Id { get; }
+        public string Status { get; }
+        /// <summary>
+        /// This is an exact, case-sensitive comparison.
+        /// </summary>
+        public bool IsActive => Status == "active";
+
+        /// <summary>
+        /// Auto-renew can be toggled only when the status is exactly "active" and the backend
+        /// offers it.
+        /// </summary>
+        public bool CanToggleAutoRenew => IsActive && AutoRenewAvailable;
+
+        public string Name { get; }
+        public string EndsAt { get; }
+        public bool AutoRenewAvailable { get; }
+        public string Token { get; }
+        public string Format { get; }
+        public string Protocol { get; }
+
+        [ObservableProperty] private bool _autoRenew;
+        [ObservableProperty] private bool _inApp;
+
+        /// <summary>
+        /// This is a plain field that raises no change notification.
+        /// </summary>
+        public bool Silent;
+
+        /// <summary>
+        /// Any protocol other than "awg", including an empty one, is shown as vless.
+        /// </summary>
+        public string ProtocolText => Loc.Instance.T(Protocol == "awg" ? "format.awg" : "format.vless");
+
+        /// <summary>Вид «имя · протокол · дата».</summary>
+        public override string ToString() => $"{Name} · {ProtocolText} · {EndsAt}";
+
+        /// <summary>URL подписки по токену.</summary>
+        public string SubscriptionUrl => "https://api.subscriptions.example/api/v1/sub/" + Token;
+
+        /// <summary>Совпадение с маской ключа: первые четыре символа токена с «…» и последние четыре.
+        /// Токен короче восьми символов не сопоставляется.</summary>
+        public bool MatchesMasked(string masked)
+        {
+            // The length check comes first because Token[^4..] throws on tokens shorter than four
+            // characters, and under eight the head and tail would overlap. For example, the token
+            // "abcd1234wxyz" matches "abcd…wxyz".
+            return Token.Length >= 8
+                && masked.EndsWith(Token[^4..])
+                && masked.Contains(Token[..4] + "…");
+        }
+
+        partial void OnAutoRenewChanged(bool value)
+        {
+            // Setting Silent first lets AutoRenew be assigned without a backend call. The task is
+            // discarded, so failures are not observed here.
+            if (!Silent) _ = owner.SetAutoRenewAsync(this, value);
+        }
+
+        [RelayCommand]
+        private async Task AddToAppAsync() => await owner.AddAsync(SubscriptionUrl);
+
+        [RelayCommand]
+        private async Task RenewThisAsync() => await owner.RenewAccountSubscriptionAsync(this);
+    }
+}
