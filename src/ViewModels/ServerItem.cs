@@ -34,7 +34,6 @@ public sealed partial class ServerItem(Server server) : ObservableObject
     public bool HasParams => Server.HasParams;
     public string ParamsLabel => Loc.Instance.T("server.params.open") + " — " + Title;
     [ObservableProperty] private bool _isCurrent;
-    [ObservableProperty] private string _latency = "";
     [ObservableProperty] private string _verdict = "";
 
     public override string ToString() { return Title; }

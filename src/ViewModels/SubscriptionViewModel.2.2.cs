@@ -29,6 +29,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desk
                 && desk.MainWindow is { } hide)
             {
+                // Screen bounds are read while the window is still shown, because they come
+                // from the main window's Screens.
                 foreach (Avalonia.Platform.Screen sc in hide.Screens.All)
                     screens.Add((sc.Bounds.X, sc.Bounds.Y, sc.Bounds.Width, sc.Bounds.Height));
                 hide.WindowState = Avalonia.Controls.WindowState.Minimized;
@@ -62,6 +64,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     public void EnsureCameraChecked()
     {
         if (_cameraChecked) return;
+        // The flag is set before the probe starts, so repeated calls never launch a second
+        // check.
         _cameraChecked = true;
         _ = Task.Run(async () =>
         {
@@ -72,6 +76,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         });
     }
 
+    /// SCR-005 camera — scans live from the chosen camera; no file dialog. The found
+    /// link is added immediately and the window also closes.
     [RelayCommand]
     public async Task ScanQrCameraAsync()
     {
@@ -83,6 +89,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         try
         {
             var window = new Views.CameraQrWindow();
+            // A dialog closed without a scan yields null, and nothing is added.
             var text = await window.ShowDialog<string?>(owner);
             // A null or empty result means the dialog was closed without a code, and that is not
             // treated as an error.
@@ -103,20 +110,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    public async Task ImportQrFileAsync()
-    {
-        string path = await WindowsIntegration.PickFileAsync(Loc.T("sub.qr.file"), Loc.T("files.images"), "*.png", "*.jpg", "*.jpeg", "*.bmp", "*.webp");
-        if (string.IsNullOrEmpty(path)) return;
-        try
-        {
-            string text = await Task.Run(() => QrScanner.ScanFile(path));
-            if (string.IsNullOrEmpty(text)) { Fail(Loc.T("sub.qr.none")); return; }
-            await AddAsync(text);
-        }
-        catch (Exception ex) { Message = ex.Message; }
-    }
-
-    [RelayCommand]
     public async Task ImportFileAsync()
     {
         string path = await WindowsIntegration.PickFileAsync(Loc.T("sub.import"), Loc.T("files.conf"), "*.conf", "*.txt", "*.*");
@@ -131,6 +124,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // "work.conf" gives "work".
             string name = System.IO.Path.GetFileNameWithoutExtension(path);
             await Main.Core.ImportSubscriptionAsync(text, name);
+            // The profile list is reloaded before the info, because LoadInfoAsync reads
+            // Main.ActiveSubscription.
             await Main.ReloadAsync();
             // страницу могли пересоздать при обновлении списка — подтягиваем сохранённое
             await LoadInfoAsync();
@@ -181,6 +176,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         // Old info is cleared only when the subscription changes. Reloading the same one keeps the
         // values shown so far, so the page does not blink.
         if (_infoFor != sub.Id) ClearInfo();
+        // This must come after ClearInfo, which resets _infoFor to null.
         _infoFor = sub.Id;
         // Local subscriptions have no remote panel. Only a status line is shown and no request is
         // made.
@@ -193,6 +189,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         try
         {
             Busy = true;
+            // A blank promo is sent as null. Otherwise it is trimmed.
             var info = await Main.Core.InfoAsync(sub.Id, string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
             Apply(info);
         }
@@ -219,6 +216,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         {
             if (ui.Expire is { } exp)
             {
+                // Floor rounds toward the past. 2.7 days left shows as 2, and -0.3 becomes -1,
+                // so the "days left" suffix disappears as soon as the expiry passes.
                 var left = exp - DateTimeOffset.Now;
                 // Floor rounds toward the past, so 1.9 days left shows 1, and −0.1 days gives −1,
                 // which hides the count.
@@ -226,6 +225,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 ExpiresText = exp.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy")
                               + (days >= 0 ? $" ({Loc.T("connect.days_left")}: {days})" : "");
             }
+            // Total==0 means unlimited: the bar omits the " / limit" part.
             TrafficText = "↑ " + MainViewModel.Human(ui.Upload) + "  ↓ " + MainViewModel.Human(ui.Download)
                           + (ui.Total > 0 ? "  / " + MainViewModel.Human(ui.Total) : "");
         }
@@ -292,6 +292,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             }
             foreach (var pv in JsonExt.Arr(renew, "providers"))
             {
+                // The commission defaults to 0 when absent or not a number.
                 double comm = pv.TryGetProperty("commission_pct", out var cp) && cp.ValueKind == JsonValueKind.Number ? cp.GetDouble() : 0;
                 Providers.Add(new Option(JsonExt.Str(pv, "code"), JsonExt.Str(pv, "title", JsonExt.Str(pv, "code")), 0, comm));
             }
@@ -300,91 +301,18 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             Tariff ??= Tariffs.FirstOrDefault();
             Provider ??= Providers.FirstOrDefault();
             long disc = JsonExt.Num(renew, "discount_percent");
+            // For example, 10 with source "promo" shows "−10% (promo)". 0 or less hides the
+            // text.
             DiscountText = disc > 0 ? $"−{disc}% ({JsonExt.Str(renew, "discount_source")})" : "";
             PromoMessage = JsonExt.Str(renew, "promo_message");
         }
     }
 
+    // ---- promo code ----
     [RelayCommand]
     private async Task ApplyPromoAsync()
     {
         await LoadInfoAsync();   // скидка пересчитывается по актуальному промо
-    }
-
-    [RelayCommand]
-    private async Task RenewAsync()
-    {
-        var sub = Main.ActiveSubscription;
-        if (sub == null || Tariff == null || Provider == null) return;
-        try
-        {
-            Busy = true;
-            var res = await Main.Core.RenewStartAsync(sub.Id, Tariff.Code, Provider.Code,
-                string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
-            _paymentId = JsonExt.Str(res, "payment_id");
-            string url = JsonExt.Str(res, "checkout_url");
-            if (!string.IsNullOrEmpty(url)) OpenPayment(url, Loc.T("sub.renew"));
-            PaymentStatus = Loc.T("sub.renew.waiting");
-            // Polling is started and not awaited, so Busy turns off right after the window opens.
-            _ = PollPaymentAsync(sub.Id, _paymentId);
-        }
-        catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
-        finally { Busy = false; }
-    }
-
-    private void OpenPayment(string url, string title)
-    {
-        try
-        {
-            if (Avalonia.Application.Current?.ApplicationLifetime
-                is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime d
-                && d.MainWindow is { } owner)
-            {
-                _paymentWindow = new Views.PaymentWindow(url, title);
-                // Drops the reference when the window closes, so MarkPaid is not called on a
-                // closed window.
-                _paymentWindow.Closed += (_, _) => _paymentWindow = null;
-                _paymentWindow.Show(owner);
-                return;
-            }
-        }
-        catch (Exception) { /* нет хоста WebView2 (Windows 7) — внешний браузер */ }
-        WindowsIntegration.OpenUrl(url);
-    }
-
-    private async Task PollPaymentAsync(string subId, string paymentId)
-    {
-        // NewWait creates the cancellation token for this poll. The renew target and its expired
-        // state are captured before the first wait.
-        var ct = NewWait(); Waiting = true;
-        string targetId = RenewTargetId;
-        bool wasExpired = WasExpiredMe(targetId);
-        try
-        {
-            // 180 polls 5 seconds apart give up after about 15 minutes.
-            for (int i = 0; i < 180 && !ct.IsCancellationRequested; i++)
-            {
-                await Task.Delay(5000, ct);
-                try
-                {
-                    var st = await Main.Core.RenewStatusAsync(subId, paymentId);
-                    if (JsonExt.Bool(st, "paid"))
-                    {
-                        _paymentWindow?.MarkPaid();
-                        PaymentStatus = Loc.T("sub.renew.paid");
-                        await Main.ReloadAsync();
-                        await LoadInfoAsync();   // обновит дату срока
-                        await EnableAutoRenewAfterManualRenewAsync(targetId, wasExpired);
-                        return;
-                    }
-                }
-                catch (Services.CoreException) { /* временно не готово */ }
-            }
-        }
-        catch (OperationCanceledException) { }
-        finally { Waiting = false; }
-        // Reached on timeout or cancel, not after a payment, because that path returns early.
-        PaymentStatus = "";
     }
 
     [RelayCommand]
@@ -427,34 +355,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         catch (Services.CoreException ex) { BuyMessage = Loc.Error(ex.Code, ex.Message); }
         finally { Busy = false; }
-    }
-
-    [RelayCommand]
-    private async Task LoadOfferAsync()   // вход в покупку: подтянуть тарифы/цены/скидку по текущему промо
-    {
-        try
-        {
-            var offer = await Main.Core.CheckoutOfferAsync(string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim());
-            Tariffs.Clear(); Providers.Clear();
-            // Accepts tariffs under either "options" or "tariffs" and under either "tariff_code"
-            // or "code", and merges both lists.
-            foreach (var o in JsonExt.Arr(offer, "options").Concat(JsonExt.Arr(offer, "tariffs")))
-                Tariffs.Add(new Option(JsonExt.Str(o, "tariff_code", JsonExt.Str(o, "code")),
-                    JsonExt.Str(o, "title", JsonExt.Str(o, "tariff_code")), PriceRub(o), 0));
-            foreach (var pv in JsonExt.Arr(offer, "providers"))
-            {
-                double comm = pv.TryGetProperty("commission_pct", out var cp) && cp.ValueKind == JsonValueKind.Number ? cp.GetDouble() : 0;
-                Providers.Add(new Option(JsonExt.Str(pv, "code"), JsonExt.Str(pv, "title", JsonExt.Str(pv, "code")), 0, comm));
-            }
-            long disc = JsonExt.Num(offer, "discount_percent");
-            DiscountText = disc > 0 ? $"−{disc}%" : "";
-            PromoMessage = JsonExt.Str(offer, "promo_message");
-            // Unlike Apply, the selection is always reset to the first item, because the lists
-            // were rebuilt.
-            Tariff = Tariffs.FirstOrDefault();
-            Provider = Providers.FirstOrDefault();
-        }
-        catch (Services.CoreException ex) { BuyMessage = Loc.Error(ex.Code, ex.Message); }
     }
 
     [RelayCommand]
@@ -503,49 +403,11 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
     }
-
-    [RelayCommand]
-    private async Task OpenCabinetAsync()
-    {
-        // Loads info first when the loaded info belongs to another subscription, so the cabinet
-        // link is not stale.
-        if (_infoFor != Main.ActiveSubscription?.Id) await LoadInfoAsync();
-        if (!string.IsNullOrEmpty(CabinetUrl)) WindowsIntegration.OpenUrl(CabinetUrl);
-    }
-
-    [RelayCommand] private void OpenSupport() => WindowsIntegration.OpenUrl(SupportUrl);
-
-    [RelayCommand] private void OpenSite() => WindowsIntegration.OpenUrl(SiteUrl);
-
-    /// <summary>
-    /// Uses the built-in bot link when the server gave no bot URL.
-    /// </summary>
-    [RelayCommand] private void OpenBot() => WindowsIntegration.OpenUrl(string.IsNullOrEmpty(BotUrl) ? "https://t.me/example_vpn_bot" : BotUrl);
-
-    [RelayCommand] private void OpenClaim() => WindowsIntegration.OpenUrl(ClaimUrl);
-    
-
-    public ObservableCollection<DeviceRow> Devices { get; } = new();
-
-    public string DevicesButtonText => Loc.T(ShowDevices ? "devices.hide" : "devices.title");
-    public string DevicesHint => DevicesLimit > 0 ? string.Format(Loc.T("devices.hint"), DevicesLimit) : Loc.T("devices.hint.nolimit");
     /// <summary>
     /// The empty-state note appears only after a successful load, so a failed or running load never
     /// shows "no devices".
     /// </summary>
     public bool ShowDevicesEmpty => DevicesLoaded && Devices.Count == 0 && !DevicesBusy;
-
-    [RelayCommand]
-    private void ToggleDevices() => ShowDevices = !ShowDevices;
-
-    private void ClearDevices()
-    {
-        Devices.Clear();
-        DevicesLimit = 0;
-        DevicesMessage = "";
-        DevicesLoaded = false;
-        ShowDevices = false;
-    }
 
     /// <summary>Список устройств активной подписки с её лимитом.</summary>
     public async Task LoadDevicesAsync()
@@ -562,6 +424,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 Devices.Add(new DeviceRow(this, JsonExt.Str(d, "hwid"),
                     JsonExt.Str(d, "device_model"), JsonExt.Str(d, "device_os"), JsonExt.Str(d, "device_os_ver"),
                     FormatDate(JsonExt.Str(d, "last_seen")), JsonExt.Bool(d, "this_device")));
+            // A limit of 0 or less means no limit. The count is then shown without " / limit",
+            // for example "2" instead of "2 / 5".
             DevicesLimit = (int)JsonExt.Num(info, "limit");
             DevicesText = JsonExt.Num(info, "device_count").ToString() + (DevicesLimit > 0 ? $" / {DevicesLimit}" : "");
             // Пустой список после успешной загрузки — скрыв таблицу, явно сказать «устройств нет»,
@@ -574,40 +438,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         finally { DevicesBusy = false; }
     }
 
-    private async Task UnbindDeviceAsync(DeviceRow row)
-    {
-        // Unbinding takes two clicks. The first click marks only this row as confirming and clears
-        // the mark on every other row.
-        if (!row.Confirming)
-        {
-            foreach (var r in Devices) r.Confirming = false;
-            row.Confirming = true;
-            DevicesMessage = row.ThisDevice ? Loc.T("devices.unbind.self") : string.Format(Loc.T("devices.unbind.confirm"), row.Title);
-            return;
-        }
-        var sub = Main.ActiveSubscription;
-        if (sub == null) return;
-        try
-        {
-            DevicesBusy = true;
-            DevicesMessage = "";
-            await Main.Core.DeviceUnbindAsync(sub.Id, row.Hwid);
-            DevicesMessage = string.Format(Loc.T("devices.unbound"), row.Title);
-            // Reloads the list so the count and rows match the server after unbinding.
-            await LoadDevicesAsync();
-        }
-        catch (Services.CoreException ex) { DevicesMessage = Loc.Error(ex.Code, ex.Message); }
-        finally { DevicesBusy = false; }
-    }
-
-    private string FormatDate(string iso)
-    {
-        if (!DateTimeOffset.TryParse(iso, System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AssumeUniversal, out var dt)) return iso;
-        var local = dt.ToLocalTime();
-        return local.ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy");
-    }
-
     /// <summary>
     /// Computed texts depend on the language and the limit, so callers raise them after either
     /// changes.
@@ -618,13 +448,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         OnPropertyChanged(nameof(DevicesHint));
     }
 
-
-    /// <summary>
-    /// Переключение протокола (VLESS↔AmneziaWG) доступно для своей действующей подписки (не local, не temp).
-    /// </summary>
-    public bool ShowProtocolSwitch =>
-        Main.ActiveSubscription is { } s && s.Ours && !s.Local && !s.Temp && !s.IsExpired && (s.IsAwg || s.Format == "vless");
-
     /// <summary>Текущий протокол — что переключать.</summary>
     public bool ProtoToVless => Main.ActiveSubscription?.IsAwg == true;
     /// <summary>
@@ -633,10 +456,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     public bool ProtoNeedsCountry => !ProtoToVless;   // уже vless → сразу подтверждение, без страны
 
     public string ProtoCurrentText => Loc.T(ProtoToVless ? "proto.switch.awg" : "proto.switch.vless");
-    public string ProtoHintText => Loc.T(ProtoToVless ? "proto.switch.to_vless.hint" : "proto.switch.to_awg.hint");
-    public string ProtoButtonText => ProtoSwitching ? Loc.T("proto.switch.working")
-        : ProtoConfirming ? Loc.T("proto.switch.confirm.ok")
-        : Loc.T(ProtoToVless ? "proto.switch.to_vless" : "proto.switch.to_awg");
 
     /// <summary>
     /// The switch to AWG stays disabled until a country is picked, and the whole switch is blocked

@@ -23,13 +23,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         return local.ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy");
     }
 
-    /// <summary>Перерисовать подписи устройств в выбранном языке (список — при открытии).</summary>
-    public void RaiseDevicesTexts()
-    {
-        OnPropertyChanged(nameof(DevicesButtonText));
-        OnPropertyChanged(nameof(DevicesHint));
-    }
-
+    /// <summary>
+    /// Переключение протокола (VLESS↔AmneziaWG) доступно для своей действующей подписки (не local, не temp).
+    /// </summary>
     // ---- смена протокола уже выпущенной подписки ----
 
     public bool ShowProtocolSwitch
@@ -45,15 +41,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Направление переключения: текущий AWG → переключаем на VLESS.</summary>
-    public bool ProtoToVless => Main.ActiveSubscription?.IsAwg ?? false;
-
-    /// <summary>Куда ведём — VLESS страны не выбирается, vless-all сам собирается
-    /// из всех стран на сервере.</summary>
-    public bool ProtoNeedsCountry => !ProtoToVless;
-
-    public string ProtoCurrentText => Loc.T(ProtoToVless ? "proto.switch.awg" : "proto.switch.vless");
-
     public string ProtoHintText => Loc.T(
         ProtoToVless ? "proto.switch.to_vless.hint" : "proto.switch.to_awg.hint");
 
@@ -62,11 +49,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         : (ProtoConfirming
             ? Loc.T("proto.switch.confirm.ok")
             : Loc.T(ProtoToVless ? "proto.switch.to_vless" : "proto.switch.to_awg"));
-
-    /// <summary>
-    /// Switching to VLESS needs no country, but switching to AWG does.
-    /// </summary>
-    public bool ProtoCanSwitch => !ProtoSwitching && (ProtoToVless || ProtoCountry != null);
 
     /// <summary>Перерисовать переключатель протокола: язык и выбранная подписка.
     /// Вопрос подтверждения при этом сбрасывается.</summary>
@@ -103,6 +85,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         var sub = Main.ActiveSubscription;
         if (sub == null || ProtoSwitching)
             return;
+        // The switch is a toggle: an AWG subscription goes to VLESS, anything else goes to AWG,
+        // which needs a country.
         var toVless = sub.IsAwg;
         if (!toVless && ProtoCountry == null)
             return;
@@ -124,9 +108,13 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         try
         {
             ProtoSwitching = true;
+            // A response without "changed" set means the switch has not taken effect yet, shown as
+            // a slow-switch message instead of success.
             ProtoMessage = Loc.T("proto.switch.working");
             // Живой туннель отключаем на время смены и подключаем снова в конце.
             if (wasConnected)
+                // Disconnect first, switch and re-import, then connect again.
+                // If the user was offline, the switch is all that happens.
                 await Main.DisconnectAsync();
             var r = await Main.Core.SwitchProtocolAsync(
                 sub.Id, toVless ? "vless" : "awg", country?.Code);
@@ -148,8 +136,12 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         finally
         {
+            // Cleared before reconnecting so the switch controls are not held while ConnectAsync
+            // runs.
             ProtoSwitching = false;
             if (wasConnected)
+                // Back online either way: after a successful switch the account
+                // has a fresh config, after a failed one the old one still works.
                 await Main.ConnectAsync();
         }
     }
@@ -171,10 +163,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             return TgLinked && TgSubscriptions.Count > 0;
         }
     }
-
-    /// <summary>Платёж в браузере возможен: покупка или продление своей подписки.</summary>
-    public bool CanPayInBrowser => IsNewMode
-        || (RenewAvailable && Main.ActiveSubscription is { Local: false });
 
     public string PurchaseHint => IsRenewMode
         ? string.Format(Loc.T("purchase.renew.hint"),
@@ -238,29 +226,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     /// <summary>Вернуть панель добавления над списком (напр. по кнопке «+»).</summary>
     public void OpenAddPanel() => ShowAddPanel = true;
 
-    /// <summary>Пометка в блоке покупки: какая подписка продлевается (в TG или здесь).</summary>
-    public string RenewTargetText => IsRenewMode
-        ? string.Format(Loc.T("purchase.target"), RenewTarget?.Name ?? Main.ActiveSubscription?.DisplayName ?? "")
-          + (string.IsNullOrEmpty(RenewTarget?.EndsAt ?? "") ? "" : " · " + Loc.T("connect.expires") + ": " + (RenewTarget?.EndsAt ?? ""))
-          + (RenewTarget is { IsActive: false } ? " · " + Loc.T("purchase.target.expired") : "")
-        : "";
-
-    [RelayCommand]
-    private async Task PickAsync(SubscriptionView? sub)
-    {
-        if (sub == null || Main.ActiveSubscription?.Id == sub.Id)
-            return;
-        Main.PickSubscriptionWithoutReconnect(sub);
-        await LoadInfoAsync();    // тарифы и цены — для выбранной подписки
-    }
-
-    /// <summary>Открыть покупку в заданном режиме и подгрузить тарифы для него.</summary>
-    public async Task OpenPurchaseAsync(string mode)
-    {
-        PurchaseMode = mode;
-        await EnsureOffersForModeAsync();
-    }
-
     private async Task EnsurePurchaseModeAsync()
     {
         // Falls back to "new" when there is nothing to renew. It switches to "renew" only if the
@@ -282,6 +247,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     private async Task EnsureOffersForModeAsync()
     {
         var byLink = RenewAvailable && Main.ActiveSubscription is { Local: false };
+        // Offers are refetched when the list is empty or was loaded for another mode;
+        // _offersFor records which mode the list belongs to.
         if (IsNewMode && (Tariffs.Count == 0 || _offersFor != "new"))
         {
             await LoadOfferAsync();
@@ -302,6 +269,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         // Renewing without a link needs a target, so the first account subscription is used by
         // default. This stays null if the account has none.
         if (IsRenewMode && !byLink && RenewTarget == null)
+            // Only renewal through the account needs a target; ??= keeps a target the user already
+            // picked.
             RenewTarget = TgSubscriptions.FirstOrDefault();
         OnPropertyChanged(nameof(NeedsRenewTargetPick));
         OnPropertyChanged(nameof(CanPayInBrowser));
@@ -323,62 +292,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         {
         }
     }
-
-    [RelayCommand]
-    private async Task PayFromBalanceAsync()
-    {
-        if (Tariff == null)
-        {
-            BalancePayMessage = Loc.T("sub.buy.pick");
-            return;
-        }
-        try
-        {
-            Busy = true;
-            BalancePayMessage = "";
-            // A target matched by masked URL wins over the one the user picked. This is empty when
-            // nothing matched and no target was picked.
-            var targetId = RenewTargetId ?? RenewTarget?.Id ?? "";
-            // Read before paying, because the reloads after payment refresh the subscription's
-            // status.
-            var wasExpired = WasExpiredMe(targetId);
-            // A new purchase sends a country only for AWG. VLESS always gets an empty country.
-            var request = IsRenewMode
-                ? (object)new { tariff_code = Tariff.Code, mode = "renew", subscription_id = targetId, promo = Promo.Trim() }
-                : new { tariff_code = Tariff.Code, mode = "new", promo = Promo.Trim(),
-                    protocol = BuyAwg ? "awg" : "vless", country = BuyAwg ? BuyCountry?.Code ?? "" : "" };
-            var res = await Main.Core.MePayAsync(request);
-            var name = JsonExt.Str(res, "subscription_name");
-            BalancePayMessage = Loc.T("purchase.paid.balance")
-                + (string.IsNullOrEmpty(name) ? "" : ": " + ApiText.Localize(name))
-                + (string.IsNullOrEmpty(JsonExt.Str(res, "balance_display", ""))
-                    ? ""
-                    : " · " + Loc.T("tg.balance") + ": " + JsonExt.Str(res, "balance_display", ""));
-            await Main.ReloadAsync();
-            await LoadInfoAsync();
-            if (IsRenewMode)
-            {
-                // With no known target, the id returned by the server is used for the auto-renew
-                // step.
-                await EnableAutoRenewAfterManualRenewAsync(
-                    string.IsNullOrEmpty(targetId) ? JsonExt.Str(res, "subscription_id") : targetId,
-                    wasExpired);
-            }
-        }
-        catch (CoreException e)
-        {
-            // http_402 is shown as an insufficient-balance message rather than a generic error.
-            BalancePayMessage = e.Code == "http_402"
-                ? Loc.T("purchase.insufficient")
-                : Loc.Error(e.Code, e.Message);
-        }
-        finally
-        {
-            Busy = false;
-        }
-    }
-
-    public ObservableCollection<Option> TopupProviders { get; } = new();
     [RelayCommand]
     private void SetTopupAmount(string amount) => TopupAmount = amount;
 
@@ -417,6 +330,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
     }
 
+    // --- pending checkout ---
     private async Task LoadPendingCheckoutAsync()
     {
         try
@@ -442,21 +356,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     }
 
     /// <summary>Карточки подписок с пометкой активной.</summary>
+    // --- subscription rows ---
     public ObservableCollection<SubscriptionRow> Rows { get; } = new();
-
-    public void RebuildRows()
-    {
-        // Subscribes to collection changes only once. Later calls just rebuild the rows.
-        if (!_rowsHooked)
-        {
-            _rowsHooked = true;
-            Main.Subscriptions.CollectionChanged += (_, __) => RebuildRows();
-        }
-        var activeId = Main.ActiveSubscription?.Id;
-        Rows.Clear();
-        foreach (var sub in Main.RealSubscriptions)
-            Rows.Add(new SubscriptionRow(this, sub) { IsActive = sub.Id == activeId });
-    }
 
     private async Task RemoveRowAsync(SubscriptionView view)
     {
@@ -509,6 +410,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                     // stop the wait.
                     var status = await Main.Core.CheckoutStatusAsync(orderId);
                     var url = JsonExt.Str(status, "subscription_url", "");
+                    // An empty URL means not yet paid; status errors are ignored and polling goes
+                    // on.
                     if (!string.IsNullOrEmpty(url))
                     {
                         _paymentWindow?.MarkPaid();
@@ -566,9 +469,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Цена выбранного тарифа.</summary>
-    private double PriceWithPromo => Tariff?.Price ?? 0;
-
     /// <summary>Подпись кнопки оплаты в браузере: цена и комиссия провайдера.</summary>
     public string PayBrowserText
     {
@@ -599,23 +499,10 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 : $"{Loc.T("sub.buy.button")} ({price:0} ₽)";
         }
     }
-
-    /// <summary>Два независимых пути оплаты: своя подписка в браузере и обычная покупка.</summary>
-    public bool ShowRenewBrowser => IsRenewMode && CanPayInBrowser;
     public bool ShowBuyBrowser => IsNewMode;
 
     /// <summary>Идёт ожидание: фоновая проверка или незавершённый счёт.</summary>
     public bool ShowCancelWaiting => Waiting || CheckoutPending;
-
-    private void RaisePriceTexts()
-    {
-        OnPropertyChanged(nameof(PayBrowserText));
-        OnPropertyChanged(nameof(BuyBrowserText));
-        OnPropertyChanged(nameof(PayFromBalanceText));
-        OnPropertyChanged(nameof(ShowRenewBrowser));
-        OnPropertyChanged(nameof(ShowBuyBrowser));
-        OnPropertyChanged(nameof(CanPayFromBalance));
-    }
 
     /// <summary>
     /// True when renewing from the account and the active subscription matches none of its
@@ -623,9 +510,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     /// </summary>
     public bool NeedsRenewTargetPick =>
         IsRenewMode && TgLinked && RenewTargetId == null && TgSubscriptions.Count > 0;
-
-    /// <summary>Просьба к странице прокрутить к блоку покупки.</summary>
-    public event Action? ScrollToPurchaseRequested;
     public void RequestScrollToPurchase() => ScrollToPurchaseRequested?.Invoke();
 
     // ---- Telegram-аккаунт: привязка, баланс, подписки пакетом ----
@@ -671,11 +555,14 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             TgTopupUrl = links.HasValue ? JsonExt.Str(links.Value, "topup") : "";
             // Имена своих подписок — из аккаунта, сопоставление по маскированному URL.
             var masked = Main.RealSubscriptions.Select(s => s.MaskedUrl).ToList();
+            // AccountNames and the account list are rebuilt from scratch, so subscriptions removed
+            // on the account lose their names.
             Main.AccountNames.Clear();
             TgSubscriptions.Clear();
             foreach (var s in JsonExt.Arr(me, "subscriptions"))
             {
                 var endsRaw = JsonExt.Str(s, "ends_at");
+                // A date without an offset is taken as UTC; unparseable text is shown as it came.
                 var endsDate = DateTimeOffset.TryParse(endsRaw, CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal, out var endsAt)
                         ? endsAt.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy")
@@ -693,6 +580,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                     JsonExt.Str(s, "status", "active")) { Silent = true, AutoRenew = JsonExt.Bool(s, "auto_renew") };
                 item.Silent = false;
                 item.InApp = masked.Any(item.MatchesMasked);
+                // Every local card matching this account item takes its name and is marked linked,
+                // which UnlinkedSubscriptions relies on.
                 foreach (var sub in Main.RealSubscriptions.Where(x => item.MatchesMasked(x.MaskedUrl)))
                 {
                     Main.AccountNames[sub.MaskedUrl] = item.Name;
@@ -727,6 +616,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // and asks to relink.
             if (e.Code is "session.invalid" or "session.required")
             {
+                // An invalid or missing session shows the account as unlinked and asks the user to
+                // link again.
                 TgLinked = false;
                 TgMessage = Loc.T("tg.relink");
             }
@@ -778,6 +669,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         // Продлеваем именно эту подписку аккаунта.
         RenewTarget = s;
+        // Marked as a hand choice so EnsurePurchaseModeAsync does not change the mode later.
         _userPickedMode = true;
         await OpenPurchaseAsync("renew");
         RequestScrollToPurchase();

@@ -24,22 +24,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(ShowSupport))]
     [NotifyPropertyChangedFor(nameof(ShowBot))]
     [NotifyPropertyChangedFor(nameof(LinksHint))]
-    private bool _isOurs;
-
-    public bool ShowCabinet => IsOurs && !string.IsNullOrEmpty(CabinetUrl);
-    public bool ShowSite => !IsOurs && !string.IsNullOrEmpty(SiteUrl);
-
-    // For THEIR subscription there is no cabinet; the row links to the site. See ShowCabinet.
-    public bool ShowSupport => !IsOurs && !string.IsNullOrEmpty(SupportUrl);
-    public bool ShowBot => !IsOurs && !string.IsNullOrEmpty(BotUrl);
-
-    // When none of them is available, this says which kind of subscription the user has and
-    // why there is nowhere to go.
-    public string LinksHint => (ShowCabinet || ShowSite || ShowSupport || ShowBot) ? ""
-        : IsOurs ? Loc.T("tg.subscriptions.nolinks")
-        : Loc.T("tg.subscriptions.ext.nolinks");
-
-    [ObservableProperty] private Bitmap? _qr;
+    private bool _isOurs = true;
 
     [RelayCommand]
     private async Task ClaimAsync(SubscriptionView? sub)
@@ -78,18 +63,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void OpenTgDeepLink()
-    {
-        if (!string.IsNullOrEmpty(TgDeepLink)) WindowsIntegration.OpenUrl(TgDeepLink);
-    }
-
-    [RelayCommand]
-    private void OpenTopup()
-    {
-        if (!string.IsNullOrEmpty(TgTopupUrl)) WindowsIntegration.OpenUrl(TgTopupUrl);
-    }
-
-    [RelayCommand]
     private void CopyTgReferral()
     {
         if (!string.IsNullOrEmpty(TgReferralLink))
@@ -111,35 +84,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
-    private async Task UnlinkTelegramAsync()
-    {
-        // Server errors are ignored on purpose: the device forgets the account locally whatever
-        // the API answered.
-        try { await Main.Core.MeLogoutAsync(); } catch (CoreException) { }
-        ForgetAccountData();
-        TgMessage = Loc.T("tg.unlinked");
-    }
-
-    // Сбрасывает всё про аккаунт: и в этом окне, и имена, видные в главном меню.
-    private void ForgetAccountData()
-    {
-        TgLinked = false;
-        TgWaiting = false;
-        TgCode = "";
-        TgSubscriptions.Clear();
-        TgReferral = "";
-        TgReferralLink = "";
-        TgReferralWebLink = "";
-        TgBalance = "";
-        TgTopupUrl = "";
-        TgName = "";
-        // Names are cleared first so the main menu stops showing account names, then resynced;
-        // without a linked account the device keeps its own names.
-        Main.AccountNames.Clear();
-        _ = SyncNamesAsync();
-    }
-
     /// <summary>
     /// Имена подписок берём не с устройства, а с аккаунта.
     /// Тихо: нет сети или аккаунт не привязан — значит, останутся свои имена.
@@ -148,6 +92,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     {
         try
         {
+            // Runs only when the sync succeeds. A failed sync leaves the loaded names as they
+            // were.
             await Main.Core.SyncSubscriptionNamesAsync();
             await Main.ReloadAsync();       // список подписок уже открыт — перетянуть имена
         }
@@ -174,6 +120,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // to !enabled; Silent must be false again afterwards, or later user toggles would not
             // reach the API either.
             s.Silent = true;
+            // Restores the value held before the request, so the row matches the server again.
             s.AutoRenew = !enabled;
             s.Silent = false;
         }
@@ -200,6 +147,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             await LoadMeAsync();
             return;
         }
+        // Every other link event type is ignored.
         if (type == "tgLinkedChanged")
         {
             // The /link bot confirmed that this device is linked.
@@ -232,6 +180,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
             // The account is gone: drop its names and reload the device list.
             Main.AccountNames.Clear();
+            // Bootstrap comes first so both refreshes read the updated account. TgLinked is read only
+            // after they finish.
             await Main.ReloadAsync();
             return;
         }
@@ -257,21 +207,5 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         // Any other event type only reloads the account.
         await LoadMeAsync();
-    }
-
-    private static async Task CopyTextAsync(string text)
-    {
-        try
-        {
-            if (Avalonia.Application.Current?.ApplicationLifetime is
-                    Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime life &&
-                life.MainWindow is { } win)
-            {
-                var clip = Avalonia.Controls.TopLevel.GetTopLevel(win)?.Clipboard;
-                // Nothing is copied when there is no desktop main window or no clipboard.
-                if (clip != null) await clip.SetTextAsync(text);
-            }
-        }
-        catch { }
     }
 }

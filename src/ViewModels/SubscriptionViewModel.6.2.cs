@@ -2,7 +2,7 @@ namespace Velberel.UI.ViewModels;
 
 public sealed partial class SubscriptionViewModel : ViewModelBase
 {
-    public sealed record Country(string Code, string Flag, string Name)
+    public sealed partial record Country(string Code, string Flag, string Name)
     {
         /// <summary>
         /// A country without a flag is titled by its name alone.
@@ -27,24 +27,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         "incy://import/",
     };
 
-    partial void OnTariffChanged(Option? value)
-    {
-        OnPropertyChanged(nameof(CanPayFromBalance));
-        RaisePriceTexts();
-    }
-
-    partial void OnProviderChanged(Option? value)
-    {
-        OnPropertyChanged(nameof(PayBrowserText));
-        OnPropertyChanged(nameof(BuyBrowserText));
-    }
-
-    partial void OnRenewAvailableChanged(bool value)
-    {
-        OnPropertyChanged(nameof(CanRenewHere));
-        OnPropertyChanged(nameof(CanPayInBrowser));
-    }
-
     partial void OnShowDevicesChanged(bool value)
     {
         OnPropertyChanged(nameof(DevicesButtonText));
@@ -59,6 +41,10 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         OnPropertyChanged(nameof(DevicesHint));
     }
 
+    /// <summary>
+    /// ShowDevicesEmpty depends on both DevicesBusy and DevicesLoaded, so each of their change
+    /// handlers raises it.
+    /// </summary>
     partial void OnDevicesBusyChanged(bool value)
     {
         // ShowDevicesEmpty depends on both DevicesBusy and DevicesLoaded, so each of them raises
@@ -79,34 +65,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         OnPropertyChanged(nameof(ProtoCanSwitch));
     }
 
-    partial void OnProtoSwitchingChanged(bool value)
-    {
-        OnPropertyChanged(nameof(ProtoButtonText));
-        OnPropertyChanged(nameof(ProtoCanSwitch));
-    }
-
     partial void OnProtoConfirmingChanged(bool value)
     {
         OnPropertyChanged(nameof(ProtoButtonText));
-    }
-
-    partial void OnPurchaseModeChanged(string value)
-    {
-        // Every property derived from PurchaseMode must be raised here, or the view keeps stale
-        // text.
-        OnPropertyChanged(nameof(RenewTargetText));
-        OnPropertyChanged(nameof(NeedsBuyEmail));
-        OnPropertyChanged(nameof(IsRenewMode));
-        OnPropertyChanged(nameof(IsNewMode));
-        OnPropertyChanged(nameof(PurchaseHint));
-        OnPropertyChanged(nameof(CanPayFromBalance));
-        OnPropertyChanged(nameof(CanPayInBrowser));
-        OnPropertyChanged(nameof(NeedsRenewTargetPick));
-    }
-
-    partial void OnCheckoutPendingChanged(bool value)
-    {
-        OnPropertyChanged(nameof(ShowCancelWaiting));
     }
 
     partial void OnShowAddPanelChanged(bool value)
@@ -118,22 +79,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     partial void OnWaitingChanged(bool value)
     {
         OnPropertyChanged(nameof(ShowCancelWaiting));
-    }
-
-    partial void OnRenewTargetChanged(MeSubscription? value)
-    {
-        OnPropertyChanged(nameof(CanPayFromBalance));
-        OnPropertyChanged(nameof(RenewTargetText));
-    }
-
-    partial void OnTgLinkedChanged(bool value)
-    {
-        OnPropertyChanged(nameof(PurchaseHint));
-        OnPropertyChanged(nameof(NeedsBuyEmail));
-        OnPropertyChanged(nameof(CanPayFromBalance));
-        OnPropertyChanged(nameof(PayFromBalanceText));
-        OnPropertyChanged(nameof(CanRenewHere));
-        OnPropertyChanged(nameof(NeedsRenewTargetPick));
     }
 
     partial void OnTgBalanceChanged(string value)

@@ -24,6 +24,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         public string Title => ApiText.Localize(RawTitle);
     }
 
+    /// <summary>Устройство. Отвязка с подтверждением прямо в карточке.</summary>
     public sealed partial class DeviceRow : ObservableObject
     {
         private readonly SubscriptionViewModel _owner;
@@ -75,106 +76,10 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         private bool _confirming;
 
         public string ButtonText =>
+            /// <summary>Подпись одной кнопки: первое нажатие — «Отвязать», второе — «Подтвердить»</summary>
             Confirming ? Loc.Instance.T("devices.unbind.sure") : Loc.Instance.T("devices.unbind");
 
         [RelayCommand] private async Task UnbindAsync() => await _owner.UnbindDeviceAsync(this);
-    }
-
-    public sealed partial class SubscriptionRow : ObservableObject
-    {
-        private readonly SubscriptionViewModel _owner;
-
-        public SubscriptionRow(SubscriptionViewModel owner, SubscriptionView view)
-        {
-            _owner = owner;
-            View = view;
-        }
-
-        public SubscriptionView View { get; }
-
-        public string Name => View.DisplayName;
-        public string SubTitle => View.SubTitle;
-        /// <summary>
-        /// The localization key is built from the format code, e.g. "YA" gives "format.YA".
-        /// </summary>
-        public string FormatText => Loc.Instance.T($"format.{View.Format}");
-        /// <summary>
-        /// AWG subscriptions show no server count, so this is empty for them.
-        /// </summary>
-        public string ServersText => View.IsAwg ? "" : View.ServerCount.ToString();
-        [ObservableProperty] [NotifyPropertyChangedFor(nameof(Dot))]
-        private bool _isActive;
-
-        public string Dot => IsActive ? "●" : "○";
-
-        [RelayCommand] private async Task PickAsync() => await _owner.PickAsync(View);
-        [RelayCommand] private async Task RemoveAsync() => await _owner.RemoveRowAsync(View);
-    }
-
-    public sealed partial class MeSubscription : ObservableObject
-    {
-        /// <summary>
-        /// Must be set true around programmatic writes to AutoRenew; otherwise every refresh would
-        /// send the value back to the server.
-        /// </summary>
-        public bool Silent;
-        private readonly SubscriptionViewModel _owner;
-
-        public MeSubscription(SubscriptionViewModel owner, string id, string name,
-                              string endsAt, bool available, string token, string format, string protocol,
-                              string status)
-        {
-            _owner = owner;
-            Id = id;
-            Status = status;
-            Name = name;
-            EndsAt = endsAt;
-            AutoRenewAvailable = available;
-            Token = token;
-            Format = format;
-            Protocol = protocol;
-        }
-
-        public string Id { get; }
-        /// <summary>Server-reported status: "active" | "banned" | "expired".</summary>
-        public string Status { get; }
-        /// <summary> Active (not expired, not banned).</summary>
-        public bool IsActive => Status == "active";
-        /// <summary>
-        /// Expired or banned subscriptions can never toggle auto-renewal, even when the server
-        /// offers it.
-        /// </summary>
-        public bool CanToggleAutoRenew => IsActive && AutoRenewAvailable;
-        public string Name { get; }              // "1 month · YAVL"
-        public string EndsAt { get; }            // ISO|""
-        public bool AutoRenewAvailable { get; }
-        public string Token { get; }       // to build a stable constructor link
-        public string Format { get; }      // "YA" | "VL" | "AD"
-        public string Protocol { get; }    // "awg" | "xray"
-
-        /// <summary>Tunnel protocol, localized.</summary>
-        public string ProtocolText => Loc.Instance.T(Protocol == "awg" ? "format.awg" : "format.vless");
-
-        public override string ToString() => $"{Name} · {ProtocolText} · {EndsAt}";
-        public string SubscriptionUrl => "https://api.velberel.example/api/v1/sub/" + Token;
-
-        /// <summary>Does this subscription match a masked token "abcd…wxyz"? Tokens shorter than 8 never match.</summary>
-        public bool MatchesMasked(string masked)
-            => Token.Length >= 8
-                && masked.EndsWith(Token[^4..])
-                && masked.Contains(Token[..4] + "…");
-
-        [ObservableProperty] private bool _autoRenew;
-        [RelayCommand] private async Task AddToAppAsync() => await _owner.AddAsync(SubscriptionUrl);
-        [RelayCommand] private async Task RenewThisAsync() => await _owner.RenewAccountSubscriptionAsync(this);
-
-        partial void OnAutoRenewChanged(bool value)
-        {
-            // Silent = a visual update from refresh(); only a user change reaches the server.
-            if (!Silent) _owner.SetAutoRenewAsync(this, value);
-        }
-
-        [ObservableProperty] private bool _inApp;
     }
 
     /// <summary>Cancel payment: stop payment polling, close the window and cancel the intent on Core.</summary>

@@ -14,71 +14,6 @@ namespace Velberel.UI.ViewModels;
 
 public sealed partial class SubscriptionViewModel : ViewModelBase
 {
-    public sealed partial record Country(string Code, string Flag, string Name)
-    {
-        /// <summary>
-        /// Without a flag, the title is just the name, with no leading space.
-        /// </summary>
-        public string Title => string.IsNullOrEmpty(Flag) ? Name : (Flag + " " + Name);
-
-        /// <summary>Без флага подставляем код страны.</summary>
-        public string FlagKey => string.IsNullOrEmpty(Flag) ? Code : Flag;
-
-    }
-
-    public sealed record Option(string Code, string RawTitle, double Price = 0, double Pct = 0)
-    {
-        public string Title => ApiText.Localize(RawTitle);
-
-    }
-
-    /// <summary>Устройство. Отвязка с подтверждением прямо в карточке.</summary>
-    public sealed partial class DeviceRow : ObservableObject
-    {
-        private readonly SubscriptionViewModel owner;
-        private readonly string model, os, osVersion, lastSeen;
-
-        public DeviceRow(SubscriptionViewModel owner, string hwid, string model, string os, string osVer,
-                         string lastSeen, bool thisDevice)
-        {
-            this.owner = owner;
-            this.model = model; this.os = os; osVersion = osVer; this.lastSeen = lastSeen;
-            Hwid = hwid;
-            ThisDevice = thisDevice;
-        }
-
-        public string Hwid { get; }
-        public bool ThisDevice { get; }
-
-        public string Title
-        {
-            get
-            {
-                // Empty parts are dropped so no stray separators appear. For example, model "Pixel
-                // 7", os "Android" and an empty version give "Pixel 7 · Android".
-                var osPart = string.Join(" ", new[] { os, osVersion }.Where(s => !string.IsNullOrEmpty(s)));
-                var t = string.Join(" · ", new[] { model, osPart }.Where(s => !string.IsNullOrEmpty(s)));
-                // When model and OS are both empty, the title falls back to the first eight Hwid
-                // characters. Math.Min keeps a shorter Hwid from throwing, and an empty Hwid
-                // yields an empty title.
-                return string.IsNullOrEmpty(t) ? Hwid[..Math.Min(8, Hwid.Length)] : t;
-            }
-        }
-
-        public string TitleWithMark => ThisDevice ? Title + "  · " + Loc.Instance.T("devices.this") : Title;
-
-        public string LastSeenText => string.IsNullOrEmpty(lastSeen) ? "" : Loc.Instance.T("devices.last_seen") + ": " + lastSeen;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ButtonText))]
-        private bool _confirming;
-
-        /// <summary>Подпись одной кнопки: первое нажатие — «Отвязать», второе — «Подтвердить»</summary>
-        public string ButtonText => Confirming ? Loc.Instance.T("devices.unbind.sure") : Loc.Instance.T("devices.unbind");
-
-        [RelayCommand]
-        private async Task UnbindAsync() => await owner.UnbindDeviceAsync(this);
-    }
 
     /// <summary>Одна строка списка подписок со своим IsActive. Модель — SubscriptionView.</summary>
     public sealed partial class SubscriptionRow : ObservableObject
@@ -95,6 +30,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
         public string Name => View.DisplayName;
         public string SubTitle => View.SubTitle;
+        /// <summary>
+        /// The localization key is built from the format code, e.g. "YA" gives "format.YA".
+        /// </summary>
         public string FormatText => Loc.Instance.T("format." + View.Format);
         /// <summary>
         /// AWG rows leave the server count blank.
@@ -134,6 +72,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
 
         public string Id { get; }
+        /// <summary>Server-reported status: "active" | "banned" | "expired".</summary>
         public string Status { get; }
         /// <summary>
         /// This is an exact, case-sensitive comparison.

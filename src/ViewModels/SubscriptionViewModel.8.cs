@@ -23,12 +23,6 @@ namespace Velberel.UI.ViewModels;
 // продление, покупка/смена тарифа, промокод, встроенный платёж и инфо-панель о подписке.
 public sealed partial class SubscriptionViewModel : ViewModelBase
 {
-    public SubscriptionViewModel(MainViewModel main)
-    {
-        Main = main;
-    }
-
-    public MainViewModel Main { get; }
 
     /// <summary>Свои служебные кнопки только когда мы знаем, что подписка наша — иначе нажатие уводило бы
     /// с чужого VPN-сервиса на сайт сервиса, которым пользуются люди, не покупавшие его у нас.</summary>
@@ -38,11 +32,11 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     /// that is not ours.
     /// </summary>
     public bool ShowSite => !IsOurs && SiteUrl.Length > 0;
-    public bool ShowSupport => SupportUrl.Length > 0;
-    public bool ShowBot => IsOurs;
 
     /// <summary>Куда ведут кнопки ниже — чтобы видеть про перелинковку до нажатия (иначе уйдёшь
     /// не туда и потеряешь уже оплаченную подписку не понимая что случилось). Под кнопками, узнаваемо.</summary>
+    // When none of them is available, this says which kind of subscription the user has and
+    // why there is nowhere to go.
     public string LinksHint
     {
         get
@@ -57,93 +51,40 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
     }
 
-    private static string LinkHost(string url)
-    {
-        var h = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "";
-        if (h.StartsWith("www.")) h = h.Substring(4);
-        return h is "t.me" or "telegram.me" ? "Telegram" : (h.Length > 0 ? h : (url.Length > 40 ? url[..40] : url));
-    }
-
-    [ObservableProperty] private string _newUrl = "";
-    [ObservableProperty] private string _message = "";
-    [ObservableProperty] private bool _busy;
-    [ObservableProperty] private bool _isLocal;
-    [ObservableProperty] private string _statusText = "";
-    [ObservableProperty] private string _expiresText = "";
-    [ObservableProperty] private string _devicesText = "";
-    [ObservableProperty] private string _trafficText = "";
-    [ObservableProperty] private string _referralLink = "";
-    [ObservableProperty] private string _claimUrl = "";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))] private string _cabinetUrl = "";
-    private string _infoFor;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))] private string _supportUrl = "";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))] private string _botUrl = "";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))] private string _siteUrl = "";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))] private bool _isOurs = true;
-    [ObservableProperty] private Bitmap? _qr;
-
-    public ObservableCollection<Option> Tariffs { get; } = new();
-    public ObservableCollection<Option> Providers { get; } = new();
-
+    /// <summary>
+    /// The toolkit generates a public notifying property for each field, such as Tariff from
+    /// _tariff, which is why the class is partial. Tariff and Provider start as a zero option with
+    /// empty text rather than null.
+    /// </summary>
+    // === Покупка и продление ===
     [ObservableProperty] private Option? _tariff;
     [ObservableProperty] private Option? _provider;
-    [ObservableProperty] private string _promo = "";
-    [ObservableProperty] private string _promoMessage = "";
-    [ObservableProperty] private string _discountText = "";
-    [ObservableProperty] private bool _renewAvailable;
-    [ObservableProperty] private string _paymentStatus = "";
     private string _paymentId = "";
-
-    [ObservableProperty] private bool _buyAwg;
-    [ObservableProperty] private Country? _buyCountry;
-    [ObservableProperty] private Country? _switchCountry;
-    [ObservableProperty] private string _buyEmail = "";
-    [ObservableProperty] private string _buyMessage = "";
-    [ObservableProperty] private bool _hasCamera;
-    private bool _cameraChecked;
-    private PaymentWindow? _paymentWindow;
-    [ObservableProperty] private bool _switching;
-    [ObservableProperty] private string _switchMessage = "";
-    [ObservableProperty] private bool _showDevices;
-    [ObservableProperty] private int _devicesLimit;
     [ObservableProperty] private bool _devicesBusy;
     [ObservableProperty] private string _devicesMessage = "";
-    [ObservableProperty] private bool _devicesLoaded;
-
-    public ObservableCollection<Country> Countries { get; } = new();
-    [ObservableProperty] private Country? _protoCountry;
     [ObservableProperty] private string _protoMessage = "";
-    [ObservableProperty] private bool _protoSwitching;
-    [ObservableProperty] private bool _protoConfirming;
     [ObservableProperty] private string _purchaseMode = "new"; // new | renew
-    [ObservableProperty] private bool _checkoutPending;        // балансный заказ создан, ждём зачисления
     [ObservableProperty] private string _balancePayMessage = "";
-
-    [ObservableProperty] private bool _showAddPanel;
     [ObservableProperty] private Option? _topupProvider;
+    /// <summary>
+    /// TopupAmount is kept as text, so it may be empty or non-numeric when read.
+    /// </summary>
     [ObservableProperty] private string _topupAmount = "500";
     [ObservableProperty] private string _topupMessage = "";
     private string _offersFor = "";
     private bool _userPickedMode;
 
     private bool _rowsHooked;
-    [ObservableProperty] private bool _waiting;
     private CancellationTokenSource? _waitCts;
-
-    [ObservableProperty] private MeSubscription? _renewTarget;
-    [ObservableProperty] private bool _tgLinked;
-    [ObservableProperty] private bool _tgWaiting;
     [ObservableProperty] private string _tgCode = "";
     [ObservableProperty] private string _tgDeepLink = "";
-    [ObservableProperty] private string _tgMessage = "";
     [ObservableProperty] private string _tgName = "";
     [ObservableProperty] private string _tgBalance = "";
     [ObservableProperty] private string _tgReferral = "";
-    [ObservableProperty] private string _tgReferralLink = "";
     [ObservableProperty] private string _tgTopupUrl = "";
 
-    public bool ShowBuyCountry => BuyAwg && IsNewMode;
-
+    /// <summary>Доступные страны AmneziaWG: GET /api/v1/locations?protocol=awg.
+    /// Названия стран переводятся через <see cref="ServerNames"/>.</summary>
     public async Task LoadCountriesAsync()
     {
         // The catalogue is loaded once. A non-empty list means it is already here, so a failed
@@ -166,45 +107,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
     }
 
-    public bool ShowCountrySwitch
-    {
-        get
-        {
-            var sub = Main.ActiveSubscription;
-            // Country switching applies only to an AWG subscription that is not local.
-            return sub != null && sub.IsAwg && !sub.Local;
-        }
-    }
-
-    public string CurrentCountryText
-    {
-        get
-        {
-            var server = Main.ActiveSubscription?.Servers.FirstOrDefault();
-            if (server == null) return "";
-            var name = string.IsNullOrEmpty(server.Country) ? server.Label : ServerNames.Localize(server.Country);
-            // The country code is written as text only when there is no flag image for it, so the
-            // country is still recognisable.
-            return !string.IsNullOrEmpty(server.CountryCode) && FlagImageConverter.Load(server.CountryCode) == null
-                ? server.CountryCode + " · " + name
-                : name;
-        }
-    }
-
-    public string CurrentCountryCode => Main.ActiveSubscription?.Servers.FirstOrDefault()?.CountryCode ?? "";
-
-    public void RaiseAwgTexts()
-    {
-        OnPropertyChanged(nameof(ShowCountrySwitch));
-        OnPropertyChanged(nameof(CurrentCountryText));
-        OnPropertyChanged(nameof(CurrentCountryCode));
-        OnPropertyChanged(nameof(ShowBuyCountry));
-        // The catalogue is fetched in the background only when the switch is visible, and is not
-        // awaited.
-        if (ShowCountrySwitch) _ = LoadCountriesAsync();
-        RaiseProtocolTexts();
-    }
-
     [RelayCommand]
     private async Task SwitchCountryAsync()
     {
@@ -216,6 +118,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         var id = TgSubscriptions.FirstOrDefault(s => s.MatchesMasked(sub.MaskedUrl))?.Id;
         if (string.IsNullOrEmpty(id))
         {
+            // Without a matching cabinet id nothing is sent and Switching stays false.
             SwitchMessage = Loc.T("awg.switch.need_link");
             return;
         }
@@ -230,6 +133,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // the list, then update the info panel. Reconnecting only at the end makes it use the
             // new country's servers.
             await Main.Core.SwitchAwgLocationAsync(id, SwitchCountry.Code);
+            // The order matters. The location is switched on the server, the subscription is
+            // refreshed so the local config matches the reissued one, and the view is reloaded.
+            // Only then do we reconnect, so the new config is used.
             await Main.Core.RefreshAsync(sub.Id);
             await Main.ReloadAsync();
             await LoadInfoAsync();
@@ -247,18 +153,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             Switching = false;
         }
     }
-
-    private static double PriceRub(JsonElement o)
-    {
-        // Kopecks are tried first, then rubles, then a bare price; for example, price_kopecks
-        // 49900 gives 499.0. A missing or non-numeric field gives 0.
-        if (o.TryGetProperty("price_kopecks", out var kopecks) && kopecks.ValueKind == JsonValueKind.Number) return kopecks.GetDouble() / 100;
-        if (o.TryGetProperty("price_rub", out var rub) && rub.ValueKind == JsonValueKind.Number) return rub.GetDouble();
-        if (o.TryGetProperty("price", out var price) && price.ValueKind == JsonValueKind.Number) return price.GetDouble();
-        return 0;
-    }
-
-    public bool HasClaim => !string.IsNullOrEmpty(ClaimUrl);
 
     private static bool IsSubscriptionUrl(string text)
     {
@@ -281,40 +175,6 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    public Task AddAsync(string? url = null) => AddNamedAsync(url, null);
-
-    public async Task AddNamedAsync(string? url, string? name)
-    {
-        var v = (url ?? NewUrl).Trim();
-        if (string.IsNullOrEmpty(v)) return;
-        try
-        {
-            Busy = true;
-            Message = "";
-            if (IsSubscriptionUrl(v)) await Main.Core.AddSubscriptionAsync(v, name);
-            else await Main.Core.ImportSubscriptionAsync(v, name);
-            NewUrl = "";
-            await Main.ReloadAsync();
-            // The added subscription becomes the active one, so its info is loaded after the
-            // reload.
-            await LoadInfoAsync(); // новая подписка становится активной — подтянуть её данные
-            if (TgLinked) await LoadTelegramAsync();
-        }
-        catch (CoreException ex)
-        {
-            Fail(Loc.Error(ex.Code, ex.Message));
-            // After a failure the list is still reloaded, since the core may have partly saved the
-            // subscription. If that fails as well, the error is dropped so it does not hide the
-            // first one.
-            try { await Main.ReloadAsync(); await LoadInfoAsync(); } catch { /* сеть тоже лежит — покажем пустым как есть */ }
-        }
-        finally
-        {
-            Busy = false;
-        }
-    }
-
-    [RelayCommand]
     public async Task PasteFromClipboardAsync()
     {
         string? text = null;
@@ -330,6 +190,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 {
                     if (await cb.TryGetBitmapAsync() is { } bmp)
                     {
+                        // The clipboard image is re-encoded to PNG in memory for the scanner.
+                        // Decoding runs off the UI thread.
                         using var ms = new System.IO.MemoryStream();
                         bmp.Save(ms);
                         text = await Task.Run(() => QrScanner.ScanPng(ms.ToArray()));
@@ -338,6 +200,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 catch (Exception ex) { Message = ex.Message; }
             }
         }
+        // Both the text and the image paths end here. Whitespace-only text counts as empty.
         if (string.IsNullOrWhiteSpace(text)) { Message = Loc.T("sub.paste.empty"); return; }
         // Goes through AddAsync, so the text is again sorted into a link or an import, just like
         // typed input.

@@ -20,27 +20,6 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
 
     public bool ShowBuyCountry => BuyAwg && IsNewMode;
 
-    /// <summary>Доступные страны AmneziaWG: GET /api/v1/locations?protocol=awg.
-    /// Названия стран переводятся через <see cref="ServerNames"/>.</summary>
-    public async Task LoadCountriesAsync()
-    {
-        // The list is fetched once. A failed fetch leaves it empty, so the next call retries.
-        if (Countries.Count > 0) return;
-        try
-        {
-            var doc = await Main.Core.LocationsAsync("awg");
-            Countries.Clear();
-            foreach (var loc in doc.Arr("locations"))
-                Countries.Add(new Country(
-                    loc.Str("code"), loc.Str("flag"), ServerNames.Localize(loc.Str("name"))));
-            // ??= keeps a choice the user already made. It falls back to the first country, or
-            // null if the list is empty.
-            BuyCountry ??= Countries.FirstOrDefault();
-            SwitchCountry ??= Countries.FirstOrDefault();
-        }
-        catch (CoreException e) { Message = Loc.Error(e.Code, e.Message); }
-    }
-
     // === Протокол AWG: переключение страны =====
 
     // Страну меняем без переимпорта ссылки: конфиг перевыпускается, при
@@ -94,49 +73,6 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
         // Fire-and-forget. LoadCountriesAsync catches CoreException itself.
         if (ShowCountrySwitch) _ = LoadCountriesAsync();
         RaiseProtocolTexts();
-    }
-
-    [RelayCommand]
-    private async Task SwitchCountryAsync()
-    {
-        var sub = Main.ActiveSubscription;
-        if (sub == null || SwitchCountry == null) return;
-        // Id подписки в кабинете — по маскированной ссылке среди подписок Telegram.
-        var id = TgSubscriptions.FirstOrDefault(s => s.MatchesMasked(sub.MaskedUrl))?.Id;
-        // Without a matching cabinet id nothing is sent and Switching stays false.
-        if (string.IsNullOrEmpty(id)) { SwitchMessage = Loc.T("awg.switch.need_link"); return; }
-        // Captured before the switch because the reload below can change the connection state. A
-        // connection still being set up also counts as connected.
-        bool wasConnected = Main.IsConnected || Main.IsBusyState;
-        try
-        {
-            Switching = true;
-            SwitchMessage = Loc.T("awg.switch.working");
-            await Main.Core.SwitchAwgLocationAsync(id!, SwitchCountry.Code);
-            // The order matters. The location is switched on the server, the subscription is
-            // refreshed so the local config matches the reissued one, and the view is reloaded.
-            // Only then do we reconnect, so the new config is used.
-            await Main.Core.RefreshAsync(sub.Id);   // конфиг перевыпущен — обновляем ссылку
-            await Main.ReloadAsync();
-            await LoadInfoAsync();
-            SwitchMessage = string.Format(Loc.T("awg.switch.done"), SwitchCountry.Title);
-            if (wasConnected) await Main.ConnectAsync();   // сервер перезапустил конфиг — переподключаем
-        }
-        catch (CoreException e) { SwitchMessage = Loc.Error(e.Code, e.Message); }
-        finally { Switching = false; }
-    }
-
-    private static bool IsSubscriptionUrl(string text)
-    {
-        // BOM, NBSP и нулевой ширины пробелы — из буфера после скопированной
-        // страницы — схлопнулись бы в импорт файла по невидимому префиксу.
-        var url = new string(text.Where(ch => ch != '\uFEFF' && ch != '\u2060' && ch is < '\u200B' or > '\u200F').ToArray()).Trim();
-        // Несколько строк — это список ключей, а не одна ссылка подписки.
-        if (url.Contains('\n')) return false;
-        foreach (var p in DeepLinkPrefixes)
-            if (url.StartsWith(p, StringComparison.OrdinalIgnoreCase)) { url = url[p.Length..]; break; }
-        return url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-            || url.StartsWith("http://", StringComparison.OrdinalIgnoreCase);
     }
 
     [RelayCommand]
@@ -197,13 +133,10 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))]
     private string _cabinetUrl = "";
-    /// <summary>Кабинет показываем только для нашей подписки.</summary>
-    public bool ShowCabinet => IsOurs && CabinetUrl.Length > 0;
-    /// <summary>Сайт провайдера — только для сторонней подписки.</summary>
-    public bool ShowSite => !IsOurs && SiteUrl.Length > 0;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))]
     private string _supportUrl = "";
+    // For THEIR subscription there is no cabinet; the row links to the site. See ShowCabinet.
     public bool ShowSupport => SupportUrl.Length > 0;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))]
@@ -213,19 +146,6 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
     private string _siteUrl = "";
     /// <summary>Бот — только для нашей подписки.</summary>
     public bool ShowBot => IsOurs;
-    public string LinksHint
-    {
-        get
-        {
-            var parts = new List<string>();
-            if (ShowCabinet) parts.Add($"{Loc.T("sub.cabinet")} → {LinkHost(CabinetUrl)}");
-            if (ShowSite) parts.Add($"{Loc.T("sub.site")} → {LinkHost(SiteUrl)}");
-            if (ShowSupport) parts.Add($"{Loc.T("sub.support")} → {LinkHost(SupportUrl)}");
-            if (ShowBot) parts.Add($"{Loc.T("sub.bot")} → Telegram");
-            // With no links shown, the header is omitted too.
-            return parts.Count == 0 ? "" : Loc.T("sub.links.where") + "\n" + string.Join("\n", parts);
-        }
-    }
 
     /// <summary>Куда ведёт ссылка: домен без www., для t.me — «Telegram»,
     /// без домена — начало самой ссылки.</summary>
@@ -239,15 +159,7 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
         return host.Length > 0 ? host : (url.Length > 40 ? url[..40] : url);
     }
     private string? _infoFor;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowCabinet), nameof(ShowSite), nameof(ShowSupport), nameof(ShowBot), nameof(LinksHint))]
-    private bool _isOurs = true;
     [ObservableProperty] private Avalonia.Media.Imaging.Bitmap? _qr;
-
-    // === Покупка и продление ===
-    [ObservableProperty] private Option? _tariff;
-    [ObservableProperty] private Option? _provider;
     public ObservableCollection<Option> Tariffs { get; } = new();
     public ObservableCollection<Option> Providers { get; } = new();
 
@@ -265,18 +177,14 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
             return price.GetDouble();
         return 0d;
     }
-
-    [ObservableProperty] private string _promo = "";
+    /// <summary>
+    /// These string and reference fields start out null even though their types say non-nullable,
+    /// because the CS8618 warning is turned off for this file.
+    /// </summary>
     [ObservableProperty] private string _promoMessage = "";
     [ObservableProperty] private string _discountText = "";
-    [ObservableProperty] private bool _renewAvailable;
-    [ObservableProperty] private string _paymentStatus = "";
-    private string? _paymentId;
     [ObservableProperty] private string _buyEmail = "";
     [ObservableProperty] private string _buyMessage = "";
-
-    /// <summary>Есть ли камера для сканирования QR.</summary>
-    [ObservableProperty] private bool _hasCamera;
     private bool _cameraChecked;
 
     /// <summary>Открытое окно оплаты.</summary>

@@ -7,7 +7,6 @@ namespace Velberel.UI.ViewModels;
 /// Base for view models; exposes the shared Loc instance so bindings and code can reach localized
 /// strings without each view model holding its own.
 /// </summary>
-public abstract class ViewModelBase : ObservableObject
+public abstract partial class ViewModelBase : ObservableObject
 {
-    public Loc Loc => Loc.Instance;
 }

@@ -3,7 +3,7 @@ using Velberel.UI.Services;
 
 namespace Velberel.UI.ViewModels;
 
-public abstract class ViewModelBase : ObservableObject
+public abstract partial class ViewModelBase : ObservableObject
 {
     /// <summary>
     /// Lets bindings on any view model reach the shared localized-text instance.

@@ -15,29 +15,11 @@ public partial class MainWindow : Window
     private bool _rebinding;
     private const double BaseMinWidth = 960, BaseMinHeight = 660;
 
-    /// <summary>
-    /// Unknown sizes fall back to 1.0; "large" gives a minimum of 1200 × 825.
-    /// </summary>
-    private static double ScaleOf(string size) => size switch
-    {
-        "medium" => 1.12, "large" => 1.25, _ => 1.0
-    };
-
-    private void ApplyFontSize(string size)
-    {
-        var scale = ScaleOf(size);
-        var zoom = this.FindControl<LayoutTransformControl>("Zoom");
-        if (zoom != null) zoom.LayoutTransform = scale == 1.0 ? null : new ScaleTransform(scale, scale);
-        MinWidth  = BaseMinWidth  * scale;
-        MinHeight = BaseMinHeight * scale;
-        // Grows the window when the raised minimum exceeds its current size.
-        if (Width  < MinWidth)  Width  = MinWidth;
-        if (Height < MinHeight) Height = MinHeight;
-    }
-
     public MainWindow()
     {
         InitializeComponent();
+        // Each new view model gets its own handlers, but handlers on a replaced view model are
+        // never removed.
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not MainViewModel vm || _rebinding) return;
@@ -72,6 +54,9 @@ public partial class MainWindow : Window
             // PropertyChanged again on each language switch.
             if (e.PropertyName != nameof(Loc.Language) || _rebinding) return;
             _rebinding = true;
+            // Setting DataContext to null and back forces every binding to re-read, so localized
+            // text refreshes; the flag stops the resulting property events from re-entering this
+            // handler.
             try { var dc = DataContext; DataContext = null; DataContext = dc; }
             finally { _rebinding = false; }
         };
@@ -102,13 +87,6 @@ public partial class MainWindow : Window
     {
         if (DataContext is MainViewModel vm && vm.SingleServer is { } s)
             ServerParamsWindow.Show(this, s);
-    }
-
-    private async void OnServerSelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm) return;
-        if (sender is ListBox lb && lb.SelectedItem is ServerItem si)
-            await vm.SelectServerCommand.ExecuteAsync(si);
     }
 
 }

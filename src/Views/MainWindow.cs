@@ -2,8 +2,6 @@ namespace Velberel.UI.Views;
 
 public partial class MainWindow : Avalonia.Controls.Window
 {
-    bool _rebinding;
-    const double BaseMinWidth = 960, BaseMinHeight = 660;
 
     /// <summary>
     /// Unknown or missing size names fall back to the normal scale of 1.0.
@@ -27,61 +25,6 @@ public partial class MainWindow : Avalonia.Controls.Window
         // "large" (1.25) the minimum becomes 1200 x 825.
         if (Width < MinWidth) Width = MinWidth;
         if (Height < MinHeight) Height = MinHeight;
-    }
-
-    public MainWindow()
-    {
-        InitializeComponent();
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is Velberel.UI.ViewModels.MainViewModel vm)
-            {
-                ApplyFontSize(vm.FontSize);
-                vm.PropertyChanged += (_, e) =>
-                {
-                    if (e.PropertyName == "FontSize") ApplyFontSize(vm.FontSize);
-                };
-            }
-        };
-        Closing += (_, e) =>
-        {
-            // Only a user close is hidden to the tray; app shutdown, OS shutdown and other close
-            // reasons still close the window.
-            if (e.CloseReason == Avalonia.Controls.WindowCloseReason.WindowClosing &&
-                DataContext is Velberel.UI.ViewModels.MainViewModel m && m.Settings.MinimizeToTray)
-            {
-                e.Cancel = true;
-                Hide();
-            }
-        };
-        Opened += (_, _) =>
-        {
-            if (DataContext is Velberel.UI.ViewModels.MainViewModel m && m.Page == "subscription")
-                m.Subscription.LoadInfoAsync();
-        };
-        Velberel.UI.Services.Loc.Instance.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName != nameof(Velberel.UI.Services.Loc.Language) || _rebinding) return;
-            _rebinding = true;
-            // Setting DataContext to null and back forces every binding to re-read, so localized
-            // text refreshes; the flag stops the resulting property events from re-entering this
-            // handler.
-            try { var vm = DataContext; DataContext = null; DataContext = vm; }
-            finally { _rebinding = false; }
-        };
-        // Each new view model gets its own handlers, but handlers on a replaced view model are
-        // never removed.
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is Velberel.UI.ViewModels.MainViewModel vm)
-                vm.PropertyChanged += (_, e) =>
-                {
-                    if (e.PropertyName == "Page" && vm.Page == "subscription")
-                        vm.Subscription.LoadInfoAsync();
-                    if (e.PropertyName == "Page" && vm.Page == "diag")
-                        vm.Diagnostics.LoadLogCommand.ExecuteAsync(null);
-                };
-        };
     }
 
     private async void OnServerSelectionChanged(

@@ -70,19 +70,6 @@ public partial class PaymentWindow : Window
         try { return new Uri(uri).Host; } catch { return uri; }
     }
 
-    private void Fallback(string why)
-    {
-        // Both the Failed event and the catch can get here; the flag makes the browser open and
-        // the close get scheduled only once.
-        if (_fallback) return;
-        _fallback = true;
-        StatusText.Text = why;
-        WindowsIntegration.OpenUrl(_url);
-        // Keep the window open briefly, then close.
-        _ = System.Threading.Tasks.Task.Delay(1500).ContinueWith(_ =>
-            Dispatcher.UIThread.Post(Close));
-    }
-
     private void OnOpenInBrowser(object? sender, RoutedEventArgs e)
     {
         WindowsIntegration.OpenUrl(_url);

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Media.Effects;
-using Velberel.UI.Utils;
 using Velberel.UI.ViewModels;
 
 namespace Velberel.UI.Views;
