@@ -97,14 +97,14 @@ public sealed class CoreClient
 
     // ── Purchase + locations ──
     public Task<JsonElement> MeCheckoutAsync(string tariff, string provider, string? promo,
-        string protocol = "vless", string? locationCode = null) =>
+        string protocol = "vless", string? country = null) =>
         Pipe.InvokeAsync("me.checkout", new
         {
             tariff,
             provider,
             promo = promo ?? "",
             protocol,
-            location_code = locationCode ?? "",
+            location_code = country ?? "",
         });
 
     /// <summary>
@@ -154,6 +154,16 @@ public sealed class CoreClient
 
     public Task<JsonElement> DeviceUnbindAsync(string subscriptionId, string hwid) =>
         Pipe.InvokeAsync("devices.unbind", new { subscription_id = subscriptionId, hwid });
+
+    /// <summary>Adopts the short id the engine reported after a Telegram bind.</summary>
+    public Task<JsonElement> ApplyShortIdAsync(string shortId) =>
+        Pipe.InvokeAsync("subscription.apply_short_id", new { short_id = shortId });
+
+    /// <summary>
+    /// Re-creates the device configs from the account; force skips the core's own schedule.
+    /// </summary>
+    public Task<JsonElement> ReconcileConfigsAsync(bool force = false) =>
+        Pipe.InvokeAsync("subscription.reconcile", new { force });
 
     /// <summary>Claims the subscription for the current account.</summary>
     public Task<JsonElement> MeClaimAsync(string subscriptionId) =>

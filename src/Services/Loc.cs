@@ -502,6 +502,18 @@ namespace Velberel.UI.Services
             ["notify.update"] = ("Доступно обновление Velberel VPN App", "Velberel VPN App update available"),
             ["notify.update_required"] = ("Нужно обновить Velberel VPN App: эта версия больше не поддерживается", "Velberel VPN App must be updated: this version is no longer supported"),
             ["notify.expiring"] = ("Подписка скоро закончится — продлите заранее", "Your subscription ends soon: renew it in advance"),
+
+            ["server.params"] = ("Параметры сервера", "Server parameters"),
+            ["server.params.open"] = ("Параметры", "Parameters"),
+            ["server.params.hint"] = ("Нажмите на значение, чтобы скопировать его", "Click a value to copy it"),
+            ["server.params.copy_all"] = ("Скопировать всё", "Copy all"),
+            ["tg.request.approved"] = ("Заявка одобрена", "Your request was approved"),
+            ["tg.request.expiring"] = ("Подписка аккаунта скоро закончится", "An account subscription ends soon"),
+            ["tg.sub.expiring.soon"] = ("Подписка в Telegram скоро закончится — продлите заранее", "Your Telegram subscription ends soon: renew it in advance"),
+            ["tg.claim.queued"] = ("Подписка привязывается к аккаунту, конфиги обновятся сами", "The subscription is being linked to your account; configs will update on their own"),
+            ["tg.signed_out"] = ("Вы вышли из аккаунта", "You are signed out"),
+            ["tg.subscriptions.nolinks"] = ("У этой подписки нет ссылок на кабинет и поддержку", "This subscription has no account or support links"),
+            ["tg.subscriptions.ext.nolinks"] = ("Это подписка другого сервиса: её ссылки ведут к её владельцу", "This subscription belongs to another service: its links lead to its owner"),
         };
     }
 }

@@ -101,7 +101,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         try { await Main.Core.CheckoutCancelAsync(); } catch (CoreException) { }
     }
 
-    private async Task OnEventAsync(string type, JsonElement? payload)
+    internal async Task OnEventAsync(string type, JsonElement? payload)
     {
         switch (type)
         {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Velberel.UI.Converters;
 using Velberel.UI.Models;
 using Velberel.UI.Services;
 

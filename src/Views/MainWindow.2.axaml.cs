@@ -8,11 +8,20 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Velberel.UI.Converters;
 
 namespace Velberel.UI.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Hands BuildLayout this window as the root whose handlers the rows call.</summary>
+    private sealed class RootProvider(MainWindow root) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => root;
+        public object IntermediateRootObject => root;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
     private partial class MainWindowLayout
     {
         /// <summary>

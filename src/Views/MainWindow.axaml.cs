@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -18,6 +19,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ServerList.ItemTemplate = new FuncDataTemplate<ServerItem>((_, _) => (Control)MainWindowLayout.BuildLayout(new RootProvider(this)));
         // Each new view model gets its own handlers, but handlers on a replaced view model are
         // never removed.
         DataContextChanged += (_, _) =>

@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace Velberel.UI.Views;
 
 public partial class MainWindow : Avalonia.Controls.Window
