@@ -16,7 +16,7 @@ public static class WindowsIntegration
 
     /// <summary>The app's settings folder (%APPDATA%\Velberel, ~/.config/Velberel).</summary>
     private static string SettingsDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppName);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), AppName);
 
     /// <summary>Opens the link in the default browser; a desktop that cannot open it is left alone.</summary>
     public static void OpenUrl(string? url)
@@ -52,7 +52,7 @@ public static class WindowsIntegration
 
     /// <summary>The session's autostart entry (an XDG autostart file).</summary>
     private static string AutostartFile =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "autostart", "velberel.desktop");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "autostart", "velberel.desktop");
 
     public static bool IsAutostartEnabled() => File.Exists(AutostartFile);
 
