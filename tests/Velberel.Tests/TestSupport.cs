@@ -30,7 +30,7 @@ public static class TestApp
     }
 
     /// <summary>The program's desktop lifetime, never started: a test sets its main window; App starts on it.</summary>
-    public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new();
+    public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
 }
 
 /// <summary>
@@ -98,6 +98,13 @@ public sealed class Rig : IAsyncDisposable
 
     public static string[] Opened() => File.Exists(OpenedLog) ? File.ReadAllLines(OpenedLog) : [];
 
+    /// <summary>Waits for the desktop to be asked to open a link that fits, and returns it.</summary>
+    public static async Task<string> OpenedAsync(Func<string, bool> fits)
+    {
+        await Until(() => Opened().Any(fits));
+        return Opened().Last(fits);
+    }
+
     public async ValueTask DisposeAsync()
     {
         await Main.Core.Pipe.DisposeAsync();
@@ -118,13 +125,21 @@ public sealed class Rig : IAsyncDisposable
         }
     }
 
-    /// <summary>Polls the core until its settings have the value (pushes go out in the background).</summary>
+    /// <summary>The core's setting once it has the value expected (pushes go out in the background).</summary>
     public async Task<JsonElement> SettingAsync(string key, Func<JsonElement, bool> expected)
     {
-        for (var i = 0; ; i++)
+        JsonElement value = default;
+        await UntilAsync(async () => expected(value = (await Call("settings.get")).GetProperty(key)));
+        return value;
+    }
+
+    /// <summary>Until, for a condition that has to ask something asynchronously.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> condition, int timeoutMs = 15000)
+    {
+        var end = Environment.TickCount64 + timeoutMs;
+        while (!await condition())
         {
-            var value = (await Call("settings.get")).GetProperty(key);
-            if (expected(value) || i == 200) return value;
+            if (Environment.TickCount64 > end) throw new TimeoutException("condition not reached");
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
         }
