@@ -431,6 +431,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
                 var saved = await Main.Core.SetSettingsAsync(patch);
                 Dispatcher.UIThread.Post(() =>
                 {
+                    // The window reads settings such as the tray choice from Main.Settings.
+                    if (saved != null) Main.Settings = saved;
                     if (affectsConnection && connected)
                     {
                         // Compares the key of the settings the core saved with the key of the

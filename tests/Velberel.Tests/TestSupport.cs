@@ -60,6 +60,7 @@ public sealed class Rig : IAsyncDisposable
 
     public Rig()
     {
+        File.Delete(OpenedLog);
         var pipe = "velberel-test-" + Guid.NewGuid().ToString("N")[..8];
         Environment.SetEnvironmentVariable("VELBEREL_PIPE", pipe);
         var core = new CoreService(Path.Combine(AppContext.BaseDirectory, "backend.json"), Path.Combine(Home, pipe));
