@@ -97,14 +97,14 @@ public sealed class CoreClient
 
     // ── Purchase + locations ──
     public Task<JsonElement> MeCheckoutAsync(string tariff, string provider, string? promo,
-        string protocol = "vless", string? country = null) =>
+        string protocol = "vless", string? locationCode = null) =>
         Pipe.InvokeAsync("me.checkout", new
         {
             tariff,
             provider,
             promo = promo ?? "",
             protocol,
-            location_code = country ?? "",
+            location_code = locationCode ?? "",
         });
 
     /// <summary>

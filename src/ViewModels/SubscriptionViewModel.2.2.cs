@@ -335,7 +335,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 // Country is sent only for the AWG protocol.
                 res = await Main.Core.MeCheckoutAsync(Tariff.Code, Provider.Code,
                     string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim(),
-                    protocol: BuyAwg ? "awg" : "vless", country: BuyAwg ? BuyCountry?.Code : null);
+                    protocol: BuyAwg ? "awg" : "vless", locationCode: BuyAwg ? BuyCountry?.Code : null);
             }
             else
             {

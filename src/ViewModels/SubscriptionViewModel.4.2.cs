@@ -27,7 +27,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     /// Wipes every field backed by the linked session.
     /// </summary>
     // Сбрасывает всё про аккаунт: и в этом окне, и имена, видные в главном меню.
-    void ForgetAccountData()
+    private void ForgetAccountData()
     {
         TgLinked = false;
         TgWaiting = false;
@@ -35,6 +35,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         TgSubscriptions.Clear();
         TgReferral = "";
         TgReferralLink = "";
+        TgReferralWebLink = "";
         TgBalance = "";
         TgTopupUrl = "";
         TgName = "";
@@ -43,7 +44,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         Main.AccountNames.Clear();
         // Not awaited, so the wipe returns before the sync finishes. SyncNamesAsync catches
         // CoreException itself.
-        SyncNamesAsync();
+        _ = SyncNamesAsync();
     }
 
     /// <summary>Best-effort copy through Avalonia's clipboard abstraction.</summary>
