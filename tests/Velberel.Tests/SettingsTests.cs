@@ -21,6 +21,9 @@ public class SettingsTests
         Assert.False((await rig.SettingAsync("kill_switch", v => !v.GetBoolean())).GetBoolean());
         settings.KillSwitch = true;                      // back to what the tunnel runs with
         await Rig.Until(() => !rig.Main.NeedsReconnect);
+        settings.AutoStart = true;                       // the session's autostart entry, then the core
+        await rig.SettingAsync("auto_start", v => v.GetBoolean());
+        Assert.True(Velberel.UI.Services.WindowsIntegration.IsAutostartEnabled());
         settings.MinimizeToTray = false;                 // not a connection setting
         await rig.SettingAsync("minimize_to_tray", v => !v.GetBoolean());
         Assert.False(rig.Main.NeedsReconnect);
