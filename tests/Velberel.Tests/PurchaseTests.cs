@@ -29,8 +29,8 @@ public class PurchaseTests
         Assert.True(sub.Waiting);
 
         await rig.Call("standin.pay", new { id = order });
-        await Rig.Until(() => sub.PaymentStatus == sub.Loc.T("sub.renew.paid"), 12000);
-        Assert.Matches(@"\(Days left: 4[89]\)$", sub.ExpiresText);
+        await Rig.Until(() => System.Text.RegularExpressions.Regex.IsMatch(sub.ExpiresText, @"\(Days left: 4[89]\)$"), 12000);
+        Assert.Equal(sub.Loc.T("sub.renew.paid"), sub.PaymentStatus);
     }
 
     // Job 9: a new subscription by e-mail checkout; a pending order is cancelled; the trial is given once.
