@@ -20,8 +20,6 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         ServerList.ItemTemplate = new FuncDataTemplate<ServerItem>((_, _) => (Control)MainWindowLayout.BuildLayout(new RootProvider(this)));
-        // Each new view model gets its own handlers, but handlers on a replaced view model are
-        // never removed.
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not MainViewModel vm || _rebinding) return;
@@ -62,6 +60,8 @@ public partial class MainWindow : Window
             try { var dc = DataContext; DataContext = null; DataContext = dc; }
             finally { _rebinding = false; }
         };
+        // Each new view model gets its own handlers, but handlers on a replaced view model are
+        // never removed.
         DataContextChanged += (_, _) =>
         {
             if (DataContext is MainViewModel vm && !_rebinding)
