@@ -20,6 +20,7 @@ public sealed class PipeClient : IAsyncDisposable
     private NamedPipeClientStream? _pipe;
     private StreamWriter? _writer;
     private long _nextId;
+    private bool _disposed;
 
     public PipeClient(string? name = null) =>
         Name = name ?? (Environment.GetEnvironmentVariable("VELBEREL_PIPE") is { Length: > 0 } env ? env : DefaultName);
@@ -40,6 +41,7 @@ public sealed class PipeClient : IAsyncDisposable
         try
         {
             if (IsConnected) return;
+            if (_disposed) throw new CoreException("service.unavailable", "pipe client closed");
             var pipe = new NamedPipeClientStream(".", Name, PipeDirection.InOut, PipeOptions.Asynchronous);
             try { await pipe.ConnectAsync(timeoutMs, ct); }
             catch (Exception e) when (e is TimeoutException or IOException)
@@ -120,6 +122,7 @@ public sealed class PipeClient : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        _disposed = true;
         if (_pipe is { } p)
         {
             _pipe = null;

@@ -120,6 +120,31 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// While the core is down, tries to reach it every few seconds; once it answers, starts again
+    /// as at launch, so the window shows the core's real state.
+    /// </summary>
+    partial void OnStateChanged(string value)
+    {
+        if (value != "service_down" || _retrying) return;
+        _retrying = true;
+        _ = RetryStartAsync();
+    }
+
+    private bool _retrying;
+
+    private async Task RetryStartAsync()
+    {
+        while (State == "service_down")
+        {
+            await Task.Delay(3000);
+            try { await Core.Pipe.ConnectAsync(500); }
+            catch (CoreException) { continue; }
+            await StartAsync();
+        }
+        _retrying = false;
+    }
+
     /// <summary>Reads the subscription list again and rebuilds the active one's servers.</summary>
     public async Task ReloadAsync()
     {

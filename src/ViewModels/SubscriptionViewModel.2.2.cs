@@ -146,6 +146,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // Runs only after a successful remove and reload. If the core call fails, the shown
             // info stays as it was.
             ClearInfo();
+            await LoadInfoAsync();
         }
         catch (Services.CoreException ex) { Message = Loc.Error(ex.Code, ex.Message); }
     }

@@ -214,10 +214,10 @@ namespace Velberel.UI.ViewModels
                 DevicesBusy = true;
                 DevicesMessage = "";
                 await Main.Core.DeviceUnbindAsync(sub.Id, row.Hwid);
-                DevicesMessage = string.Format(Loc.T("devices.unbound"), row.Title);
                 // The list is reloaded so the unbound row disappears and the count and limit stay
                 // current.
                 await LoadDevicesAsync();
+                DevicesMessage = string.Format(Loc.T("devices.unbound"), row.Title);
             }
             catch (CoreException e) { DevicesMessage = Loc.Error(e.Code, e.Message); }
             finally { DevicesBusy = false; }

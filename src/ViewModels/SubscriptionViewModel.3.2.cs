@@ -60,9 +60,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         BalancePayMessage = "";
         try
         {
-            // The linked active card takes precedence over a picked account subscription; empty
-            // means no target.
-            var targetId = RenewTargetId ?? RenewTarget?.Id ?? "";
+            // The account subscription the user named with "Renew this" comes first, then the
+            // linked active card, then a picked account subscription; empty means no target.
+            var targetId = _namedRenewTarget?.Id ?? RenewTargetId ?? RenewTarget?.Id ?? "";
             // Captured before paying, because the reloads below refresh TgSubscriptions and the
             // target would then read as active.
             var wasExpired = WasExpiredMe(targetId);

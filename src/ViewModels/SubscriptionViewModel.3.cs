@@ -186,6 +186,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         ? $"{Loc.T("purchase.pay.balance")} ({Tariff!.Price:0} ₽)"
         : Loc.T("purchase.pay.balance");
 
+    /// <summary>The account subscription named with "Renew this": the one a balance payment renews.</summary>
+    private MeSubscription? _namedRenewTarget;
+
     /// <summary>
     /// Backend id of the account subscription whose masked URL matches the active one. It is null
     /// for no active subscription, a local one, or no match.
@@ -669,6 +672,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         // Продлеваем именно эту подписку аккаунта.
         RenewTarget = s;
+        _namedRenewTarget = s;
         // Marked as a hand choice so EnsurePurchaseModeAsync does not change the mode later.
         _userPickedMode = true;
         await OpenPurchaseAsync("renew");

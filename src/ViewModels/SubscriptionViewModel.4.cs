@@ -143,8 +143,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
             TgLinked = true;
             TgCode = "";
-            TgMessage = Loc.T("tg.linked");
             await LoadMeAsync();
+            TgMessage = Loc.T("tg.linked");
             return;
         }
         // Every other link event type is ignored.
@@ -155,8 +155,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             {
                 TgLinked = true;
                 TgCode = "";
-                TgMessage = Loc.T("tg.linked");
                 await LoadMeAsync();
+                TgMessage = Loc.T("tg.linked");
             }
             return;
         }
@@ -197,9 +197,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             if (type == "expiryNotice" && payload is { } np
                 && np.TryGetProperty("daysLeft", out var dl))
                 t += $" ({dl.GetRawText()})";
+            // Awaited, so the reload, which clears TgMessage, runs before the message is set.
+            await LoadMeAsync();
             TgMessage = t;
-            // Not awaited, so the message appears before the account reload finishes.
-            _ = LoadMeAsync();
             // When a claim is performed, recreate the device config immediately,
             // not waiting for the next tick.
             if (type == "claimApproved") _ = Main.Core.ReconcileConfigsAsync(force: true);

@@ -109,10 +109,10 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 TgWaiting = false;
                 TgCode = "";
                 TgLinked = true;
-                TgMessage = Loc.T("tg.linked");
                 // Account data is reloaded before names are synced, so the sync runs on the
                 // freshly linked account.
                 await LoadMeAsync();
+                TgMessage = Loc.T("tg.linked");
                 await SyncNamesAsync();
                 break;
             case "link.failed":

@@ -28,6 +28,7 @@ public class AccountTests
         Assert.Equal(3, sub.Devices.Count);
         await phone.UnbindCommand.ExecuteAsync(null);
         Assert.Equal(2, sub.Devices.Count);
+        Assert.Equal(string.Format(sub.Loc.T("devices.unbound"), phone.Title), sub.DevicesMessage);
         Assert.DoesNotContain(sub.Devices, d => d.Hwid == phone.Hwid);
     }
 
@@ -76,6 +77,7 @@ public class AccountTests
         await rig.Call("standin.link", new { answer = "confirm" });
         await Rig.Until(() => sub.TgName != "");
         Assert.True(sub.TgLinked);
+        Assert.Equal(sub.Loc.T("tg.linked"), sub.TgMessage);   // still shown after the account reload
         Assert.Equal("Анна @anna_v", sub.TgName);
         Assert.Equal("150 ₽", sub.TgBalance);
         Assert.Equal("1 month · VL", Assert.Single(sub.TgSubscriptions).Name);   // API text in English
@@ -111,6 +113,7 @@ public class AccountTests
     public async Task Balance_is_topped_up_and_spent()
     {
         await using var rig = await Rig.StartAsync();
+        await rig.AddOursAsync();
         await rig.LinkTelegramAsync();
         var sub = rig.Main.Subscription;
         await sub.SetModeNewCommand.ExecuteAsync(null);
@@ -131,6 +134,16 @@ public class AccountTests
         await Rig.Until(() => sub.TgBalance == "351 ₽" && sub.TgSubscriptions.Count == 2);
         var bought = sub.TgSubscriptions[1];
         Assert.False(bought.InApp);
+
+        // "Renew this" on the one not in the app renews that one, not the active card's.
+        var (boughtEnds, activeEnds) = (bought.EndsAt, sub.TgSubscriptions[0].EndsAt);
+        await bought.RenewThisCommand.ExecuteAsync(null);
+        sub.Tariff = sub.Tariffs.Single(t => t.Code == "m1");
+        await sub.PayFromBalanceCommand.ExecuteAsync(null);
+        await Rig.Until(() => sub.TgBalance == "52 ₽");
+        Assert.NotEqual(boughtEnds, sub.TgSubscriptions.Single(s => s.Id == bought.Id).EndsAt);
+        Assert.Equal(activeEnds, sub.TgSubscriptions[0].EndsAt);
+        bought = sub.TgSubscriptions.Single(s => s.Id == bought.Id);
         await bought.AddToAppCommand.ExecuteAsync(null);
         Assert.True(rig.Main.ActiveSubscription!.Ours);
     }

@@ -36,12 +36,22 @@ public class ConnectionTests
         }
     }
 
+    // Started before the core: the service is down, then the core is picked up once it starts.
     [AvaloniaFact]
-    public async Task Start_without_a_core_reports_the_service_down()
+    public async Task Start_without_a_core_reports_the_service_down_until_it_starts()
     {
-        var vm = new Velberel.UI.ViewModels.MainViewModel(new Velberel.UI.Services.CoreClient(new Velberel.UI.Services.PipeClient("velberel-nobody")));
+        var pipe = "velberel-late-" + Guid.NewGuid().ToString("N")[..8];
+        var vm = new Velberel.UI.ViewModels.MainViewModel(new Velberel.UI.Services.CoreClient(new Velberel.UI.Services.PipeClient(pipe)));
         await vm.StartAsync();
         Assert.Equal("service_down", vm.State);
         Assert.Equal("Cannot reach the Velberel service", vm.ToastText);
+        Assert.False(vm.Settings.MinimizeToTray);
+
+        using var stop = new CancellationTokenSource();
+        var core = new Velberel.StandIn.CoreService(Path.Combine(AppContext.BaseDirectory, "backend.json"), Path.Combine(Rig.Home, pipe));
+        _ = new Velberel.StandIn.PipeServer(pipe, core).RunAsync(stop.Token);
+        await Rig.Until(() => vm.State == "disconnected" && vm.CoreVersion == "2.4.0");
+        Assert.True(vm.Settings.MinimizeToTray);   // the core's settings, read once it answered
+        await vm.Core.Pipe.DisposeAsync();
     }
 }

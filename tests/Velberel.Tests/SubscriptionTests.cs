@@ -122,8 +122,13 @@ public class SubscriptionTests
         await sub.ShowQrCommand.ExecuteAsync(null);
         Assert.NotNull(sub.Qr);
 
-        await sub.Rows[1].RemoveCommand.ExecuteAsync(null);
-        Assert.Single(sub.Rows);
+        await sub.RemoveCommand.ExecuteAsync(null);   // the card's Remove: the next active one's card loads
+        Assert.Equal("1 месяц · AWG", rig.Main.ActiveSubscription!.DisplayName);
+        Assert.Equal("active", sub.StatusText);
         Assert.Single(rig.Main.Subscriptions);
+
+        await sub.Rows[0].RemoveCommand.ExecuteAsync(null);
+        Assert.Empty(sub.Rows);
+        Assert.True(sub.ShowAddPanel);
     }
 }
