@@ -66,7 +66,7 @@ public static class WindowsIntegration
         Directory.CreateDirectory(Path.GetDirectoryName(AutostartFile)!);
         var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AppName);
         File.WriteAllText(AutostartFile,
-            "[Desktop Entry]\nType=Application\nName=Velberel VPN App\nExec=\"" + exe + "\" --minimized\nX-GNOME-Autostart-enabled=true\n");
+            "[Desktop Entry]\nType=Application\nName=Velberel VPN App\nExec=\"" + exe + "\"\nX-GNOME-Autostart-enabled=true\n");
     }
 
     private static string LanguageFile => Path.Combine(SettingsDir, "language");

@@ -145,6 +145,18 @@ public sealed partial class MainViewModel : ViewModelBase
         _retrying = false;
     }
 
+    /// <summary>A toast clears itself after a few seconds; a newer toast replaces it.</summary>
+    partial void OnToastTextChanged(string value)
+    {
+        if (value != "") _ = ClearToastAsync(value);
+    }
+
+    private async Task ClearToastAsync(string text)
+    {
+        await Task.Delay(6000);
+        Dispatcher.UIThread.Post(() => { if (ToastText == text) ToastText = ""; });
+    }
+
     /// <summary>Reads the subscription list again and rebuilds the active one's servers.</summary>
     public async Task ReloadAsync()
     {
