@@ -34,6 +34,9 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 foreach (Avalonia.Platform.Screen sc in hide.Screens.All)
                     screens.Add((sc.Bounds.X, sc.Bounds.Y, sc.Bounds.Width, sc.Bounds.Height));
                 hide.WindowState = Avalonia.Controls.WindowState.Minimized;
+                // The main window is minimized before the capture, and this pause gives it
+                // time to leave the screen. Without the pause the window can still be drawn
+                // over the QR code when the screens are grabbed.
                 // Gives the window manager time to finish minimising before capture. Without this
                 // pause the capture can still contain the window.
                 await Task.Delay(400);
@@ -58,6 +61,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Shows the panel only when the system actually has a camera (checked once).
     /// Probes for a camera once per view-model lifetime. The flag is set before the probe starts,
     /// so repeated calls never start a second probe.
     /// </summary>
@@ -70,6 +74,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         _ = Task.Run(async () =>
         {
             bool has = await CameraQrScanner.HasCameraAsync();
+            // The result is posted to the UI thread because HasCamera is bound to the view.
             // HasCamera is a bound property, so the result is posted back to the UI thread from
             // the background task.
             Dispatcher.UIThread.Post(() => HasCamera = has);
@@ -153,6 +158,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
     private void ClearInfo()
     {
+        // Every link is cleared too, so buttons from the previous subscription can't open its
+        // pages.
         // Resets every URL and text field to empty, not null, so bindings and IsNullOrEmpty checks
         // stay consistent.
         StatusText = ExpiresText = DevicesText = TrafficText = ReferralLink = ClaimUrl = CabinetUrl = SupportUrl = BotUrl = SiteUrl = "";
@@ -179,6 +186,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         if (_infoFor != sub.Id) ClearInfo();
         // This must come after ClearInfo, which resets _infoFor to null.
         _infoFor = sub.Id;
+        // Local profiles have no account to query. The status text is all the card shows.
         // Local subscriptions have no remote panel. Only a status line is shown and no request is
         // made.
         if (sub.Local) { StatusText = Loc.T("sub.local"); await EnsurePurchaseModeAsync(); return; }
@@ -196,6 +204,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         catch (Services.CoreException ex)
         {
+            // 404 is not an error for us: such a link is not from our account — which is what
+            // "card unknown" normally means. Any other failure is shown as text.
             // A missing subscription on the server is not reported to the user. The saved metadata
             // stays on screen.
             if (ex.Code != "http_404" && ex.Code != "subscription.not_found")
@@ -232,6 +242,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         if (!sub.Ours)
         {
+            // Site + optional support: web page wins; else sub_info.button_link;
+            // support fills the second row only when distinct from the site.
             // Falls back to the subinfo button link when no web page URL is present.
             SiteUrl = string.IsNullOrEmpty(meta.WebPageUrl) ? meta.SubInfo?.ButtonLink ?? "" : meta.WebPageUrl;
             // The support link is dropped when it matches the site link, so the same URL never
@@ -239,6 +251,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             SupportUrl = meta.SupportUrl is { Length: > 0 } s && s != SiteUrl ? s : "";
             return;
         }
+        // Our card: info page link when we have it; otherwise the documented fallback —
+        // PROFILE_WEB_PAGE_URL / sub_info.button_link are usually the same account page.
         // Fields are only overwritten with non-empty values, so anything set earlier is kept when
         // the metadata lacks a key.
         if (!string.IsNullOrEmpty(meta.WebPageUrl)) CabinetUrl = meta.WebPageUrl;
@@ -254,6 +268,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         string status = JsonExt.Str(info, "status");
         StatusText = Loc.T(status == "expired" ? "sub.status.expired" : "sub.status.active");
 
+        // days_left is used only when it is a JSON number. Otherwise it is null and the suffix
+        // is left out.
         // A non-number or missing days_left leaves days null, and then no count is added.
         long? days = info.TryGetProperty("days_left", out var dj) && dj.ValueKind == JsonValueKind.Number ? dj.GetInt64() : null;
         string expires = JsonExt.Str(info, "expires_at");
@@ -297,6 +313,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 double comm = pv.TryGetProperty("commission_pct", out var cp) && cp.ValueKind == JsonValueKind.Number ? cp.GetDouble() : 0;
                 Providers.Add(new Option(JsonExt.Str(pv, "code"), JsonExt.Str(pv, "title", JsonExt.Str(pv, "code")), 0, comm));
             }
+            // ??= keeps the user's current pick across refreshes. Only an empty selection
+            // takes the first entry. An empty list leaves it null.
             // Keeps the user's current choice. An existing selection is never replaced, only a
             // null one.
             Tariff ??= Tariffs.FirstOrDefault();
@@ -333,6 +351,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             JsonElement res;
             if (TgLinked)
             {
+                // A linked account buys through its own checkout. The protocol is awg or vless,
+                // and a country is sent only for awg.
                 // Country is sent only for the AWG protocol.
                 res = await Main.Core.MeCheckoutAsync(Tariff.Code, Provider.Code,
                     string.IsNullOrWhiteSpace(Promo) ? null : Promo.Trim(),
@@ -373,6 +393,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             }
             else
             {
+                // days is used only when it is an integer. Otherwise the generic "added"
+                // message is shown.
                 // A missing or non-integer "days" gives 0, and then a generic "added" message is
                 // shown.
                 int days = res.TryGetProperty("days", out var dj) && dj.TryGetInt32(out int d) ? d : 0;
@@ -432,6 +454,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // Пустой список после успешной загрузки — скрыв таблицу, явно сказать «устройств нет»,
             // иначе кнопка просто исчезает и непонятно, работает ли вообще.
             DevicesLoaded = true;
+            // ShowDevicesEmpty is computed from several values and Devices.Count, so its
+            // change is raised by hand.
             // The flag change alone does not notify this computed property, so it is raised here.
             OnPropertyChanged(nameof(ShowDevicesEmpty));
         }
@@ -439,6 +463,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         finally { DevicesBusy = false; }
     }
 
+    /// <summary>Перерисовать подписи устройств в выбранном языке (список — при открытии).</summary>
     /// <summary>
     /// Computed texts depend on the language and the limit, so callers raise them after either
     /// changes.

@@ -66,6 +66,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         OnPropertyChanged(nameof(ProtoButtonText));
         OnPropertyChanged(nameof(ProtoCanSwitch));
 
+        // Fire-and-forget; country loading failures do not block the texts above.
         // The country list is loaded in the background, and only when the switch needs a country.
         if (ShowProtocolSwitch && ProtoNeedsCountry)
             _ = LoadProtoCountriesAsync();
@@ -118,6 +119,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                 await Main.DisconnectAsync();
             var r = await Main.Core.SwitchProtocolAsync(
                 sub.Id, toVless ? "vless" : "awg", country?.Code);
+            // The old server selection may not exist in the re-imported config, so it is cleared
+            // before reloading.
             Main.SelectedServer = null;                       // AWG и VLESS — разные серверы
             await Main.ReloadAsync();
             await LoadInfoAsync();
@@ -151,6 +154,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     public bool IsRenewMode => PurchaseMode == "renew";
     public bool IsNewMode => PurchaseMode == "new";
 
+    /// <summary>Renewal is possible for the active card when it is linked,
+    /// or, with a linked account, for one of the account's subscriptions.</summary>
     /// <summary>Есть что продлевать: своя не локальная подписка в приложении
     /// или подписки привязанного TG-аккаунта.</summary>
     public bool CanRenewHere
@@ -231,6 +236,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
     private async Task EnsurePurchaseModeAsync()
     {
+        // Only switch INTO renewal while the user hasn't picked a mode by
+        // hand, so a mode choice is left alone on every later screen open.
         // Falls back to "new" when there is nothing to renew. It switches to "renew" only if the
         // user has not picked a mode.
         if (!CanRenewHere && PurchaseMode == "renew")
@@ -242,6 +249,10 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         OnPropertyChanged(nameof(PurchaseHint));
     }
 
+    /// <summary>The mode decides WHICH offers the panel lists: new
+    /// subscriptions, renewal of the linked active card, or renewal of an
+    /// account subscription. A renewal target the user didn't pick yet
+    /// defaults to the first one that came back.</summary>
     /// <summary>
     /// _offersFor records where the current Tariffs came from: "new" for a purchase, "renew" for
     /// the active subscription's own link, and "offer" for renewing without such a link. Tariffs
@@ -285,6 +296,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     {
         try
         {
+            // A blank promo is sent as null rather than as whitespace.
             // The ! is backed by the byLink check in the caller, which requires an active
             // non-local subscription. A blank promo is sent as null.
             var offer = await Main.Core.InfoAsync(Main.ActiveSubscription!.Id,
@@ -301,6 +313,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     [RelayCommand]
     private async Task TopupAsync()
     {
+        // Amounts under 50, non-integers and a missing provider are all rejected with the same
+        // message.
         // The amount must be a whole number of at least 50. For example, "49" and "50.5" are both
         // rejected.
         if (TopupProvider == null || !int.TryParse(TopupAmount.Trim(), out var amount) || amount < 50)
@@ -319,6 +333,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // Busy is cleared before the poll starts so the screen is not locked during the
             // up-to-10-minute wait. The finally clears it again on every path.
             Busy = false;
+            // Passes the balance as shown now; the poll treats any different value as the top-up
+            // having arrived.
             // Passes the balance text as it was before the top-up, which is the baseline the poll
             // compares against.
             _ = PollTopupAsync(TgBalance);
@@ -382,6 +398,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     }
 
     /// <summary>Новой проверке — свой токен отмены; предыдущая проверка отменяется.</summary>
+    /// Cancels any earlier checkout or top-up poll, so at most one wait loop runs at a time.
     private CancellationToken NewWait()
     {
         // Only one background wait runs at a time. Starting a checkout or top-up wait cancels
@@ -443,12 +460,16 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         Waiting = true;
         try
         {
+            // Polls the account until the balance reads differently from
+            // what was on screen.
             // Same limit of 120 polls × 5 s. LoadMeAsync catches its own CoreException, so a
             // failed refresh does not end the loop.
             for (var i = 0; !ct.IsCancellationRequested && i < 120; i++)
             {
                 await Task.Delay(5000, ct);
                 await LoadMeAsync();
+                // Compares display strings, so any change, including a decrease from a payment
+                // elsewhere, ends the wait.
                 // Compares the balance_display strings. Any change counts as the top-up landing,
                 // including a drop caused by another spend.
                 if (TgBalance != before)
@@ -459,6 +480,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                     return;
                 }
             }
+            // After about 10 minutes without a change the waiting notice is cleared without
+            // reporting failure.
             // Timed out without seeing a change, so the waiting text is removed rather than left
             // up.
             TopupMessage = "";
@@ -508,6 +531,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     public bool ShowCancelWaiting => Waiting || CheckoutPending;
 
     /// <summary>
+    /// A pick is needed only when the active card does not match any account subscription and there
+    /// is one to choose.
     /// True when renewing from the account and the active subscription matches none of its
     /// subscriptions, so the user has to choose one.
     /// </summary>
@@ -557,6 +582,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             var links = JsonExt.Obj(me, "links");
             TgTopupUrl = links.HasValue ? JsonExt.Str(links.Value, "topup") : "";
             // Имена своих подписок — из аккаунта, сопоставление по маскированному URL.
+            // Masked URLs are snapshot before the loop so each account item can be marked as
+            // present in the app.
             var masked = Main.RealSubscriptions.Select(s => s.MaskedUrl).ToList();
             // AccountNames and the account list are rebuilt from scratch, so subscriptions removed
             // on the account lose their names.
@@ -570,6 +597,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
                     DateTimeStyles.AssumeUniversal, out var endsAt)
                         ? endsAt.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy")
                         : endsRaw;
+                // Silent is set while AutoRenew is first assigned so that loading the value is
+                // not treated as a user toggle.
                 // AutoRenew is assigned while Silent is still true. Silent is cleared only after
                 // the initializer has run.
                 var item = new MeSubscription(this,
@@ -595,6 +624,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             }
             if (JsonExt.Obj(me, "topup") is { } topup)
             {
+                // The chosen provider is kept across reloads when its code is still offered.
                 // Keeps the previously chosen provider if it is still offered, otherwise takes the
                 // first one. The result is null when the list is empty.
                 var keep = TopupProvider?.Code;
@@ -645,6 +675,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     private async Task EnableAutoRenewAfterManualRenewAsync(
         string backendSubscriptionId, bool wasExpired)
     {
+        // Auto-renew is switched on only for a target that had expired before this renewal.
         // Auto-renew is switched on only when the renewed account subscription had expired and the
         // account is still linked.
         if (!TgLinked || !wasExpired || string.IsNullOrEmpty(backendSubscriptionId))
@@ -662,6 +693,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
     private async Task RenewAccountSubscriptionAsync(MeSubscription s)
     {
+        // If the account subscription exists in the app, it is made active first so renewal offers
+        // match it.
         // Finds the in-app subscription that matches this account subscription, if there is one.
         var own = Main.RealSubscriptions.FirstOrDefault(x => s.MatchesMasked(x.MaskedUrl));
         if (own != null && Main.ActiveSubscription?.Id != own.Id)

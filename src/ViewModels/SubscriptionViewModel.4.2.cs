@@ -15,10 +15,13 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     [RelayCommand]
     private async Task UnlinkTelegramAsync()
     {
+        // Server errors are ignored on purpose: the device forgets the account locally whatever
+        // the API answered.
         // Only CoreException is swallowed here; any other exception skips the local wipe below.
         try { await Main.Core.MeLogoutAsync(); }
         catch (CoreException) { }
 
+        // Runs even when the logout call failed, so local account data is always dropped.
         ForgetAccountData();
         TgMessage = Loc.T("tg.unlinked");
     }

@@ -39,6 +39,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         }
         catch (CoreException e)
         {
+            // HTTP 409 means the subscription is already claimed by an account.
             // A 409 gets its own message instead of the generic error text; every other code goes
             // through Loc.Error.
             TgMessage = e.Code == "http_409" ? Loc.T("tg.claim.already")

@@ -6,8 +6,10 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     {
         /// <summary>
         /// A country without a flag is titled by its name alone.
+        /// Without a flag, the title is just the name, with no leading space.
         /// </summary>
         public string Title => string.IsNullOrEmpty(Flag) ? Name : $"{Flag} {Name}";
+        /// <summary>Без флага подставляем код страны.</summary>
         /// <summary>
         /// Falls back to the code when there is no flag, e.g. Flag "" with Code "DE" gives "DE".
         /// </summary>

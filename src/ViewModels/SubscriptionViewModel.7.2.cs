@@ -53,11 +53,16 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         {
             get
             {
+                // Empty parts are dropped so no stray separators appear. For example, model "Pixel
+                // 7", os "Android" and an empty version give "Pixel 7 · Android".
                 // Empty parts are dropped so no stray separators appear, e.g. model "Apple iPhone
                 // 13", OS "iOS", version "17" gives "Apple iPhone 13 · iOS 17".
                 var detail = string.Join(" ", new[] { _os, _osVer }.Where(s => !string.IsNullOrEmpty(s)));
                 var main = string.Join(" · ", new[] { _model, detail }.Where(s => !string.IsNullOrEmpty(s)));
                 if (!string.IsNullOrEmpty(main)) return main;
+                // When model and OS are both empty, the title falls back to the first eight Hwid
+                // characters. Math.Min keeps a shorter Hwid from throwing, and an empty Hwid
+                // yields an empty title.
                 // With no model or OS, the first 8 characters of the HWID stand in; Math.Min keeps
                 // HWIDs shorter than 8 whole, and an empty HWID gives "".
                 return Hwid[..Math.Min(8, Hwid.Length)];

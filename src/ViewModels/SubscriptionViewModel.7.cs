@@ -36,6 +36,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         public string FormatText => Loc.Instance.T("format." + View.Format);
         /// <summary>
         /// AWG rows leave the server count blank.
+        /// AWG subscriptions show no server count, so this is empty for them.
         /// </summary>
         public string ServersText => View.IsAwg ? "" : View.ServerCount.ToString();
 
@@ -74,12 +75,15 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         public string Id { get; }
         /// <summary>Server-reported status: "active" | "banned" | "expired".</summary>
         public string Status { get; }
+        /// <summary> Active (not expired, not banned).</summary>
         /// <summary>
         /// This is an exact, case-sensitive comparison.
         /// </summary>
         public bool IsActive => Status == "active";
 
         /// <summary>
+        /// Expired or banned subscriptions can never toggle auto-renewal, even when the server
+        /// offers it.
         /// Auto-renew can be toggled only when the status is exactly "active" and the backend
         /// offers it.
         /// </summary>
@@ -97,8 +101,11 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
         /// <summary>
         /// This is a plain field that raises no change notification.
+        /// Must be set true around programmatic writes to AutoRenew; otherwise every refresh would
+        /// send the value back to the server.
         /// </summary>
         public bool Silent;
+        /// <summary>Tunnel protocol, localized.</summary>
 
         /// <summary>
         /// Any protocol other than "awg", including an empty one, is shown as vless.
@@ -111,6 +118,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         /// <summary>URL подписки по токену.</summary>
         public string SubscriptionUrl => "https://api.subscriptions.example/api/v1/sub/" + Token;
 
+        /// <summary>Does this subscription match a masked token "abcd…wxyz"? Tokens shorter than 8 never match.</summary>
         /// <summary>Совпадение с маской ключа: первые четыре символа токена с «…» и последние четыре.
         /// Токен короче восьми символов не сопоставляется.</summary>
         public bool MatchesMasked(string masked)
@@ -125,6 +133,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
         partial void OnAutoRenewChanged(bool value)
         {
+            // Silent = a visual update from refresh(); only a user change reaches the server.
             // Setting Silent first lets AutoRenew be assigned without a backend call. The task is
             // discarded, so failures are not observed here.
             if (!Silent) _ = owner.SetAutoRenewAsync(this, value);

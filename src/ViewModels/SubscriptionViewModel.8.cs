@@ -87,6 +87,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     /// Названия стран переводятся через <see cref="ServerNames"/>.</summary>
     public async Task LoadCountriesAsync()
     {
+        // The list is fetched once. A failed fetch leaves it empty, so the next call retries.
         // The catalogue is loaded once. A non-empty list means it is already here, so a failed
         // load, which leaves the list empty, is retried on the next call.
         if (Countries.Count > 0) return;
@@ -96,6 +97,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             Countries.Clear();
             foreach (var loc in JsonExt.Arr(res, "locations"))
                 Countries.Add(new Country(JsonExt.Str(loc, "code", ""), JsonExt.Str(loc, "flag", ""), ServerNames.Localize(JsonExt.Str(loc, "name", ""))));
+            // ??= keeps a choice the user already made. It falls back to the first country, or
+            // null if the list is empty.
             // ??= keeps a country the user already picked and only fills an empty choice with the
             // first one.
             BuyCountry ??= Countries.FirstOrDefault();
@@ -112,6 +115,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
     {
         var sub = Main.ActiveSubscription;
         if (sub == null || SwitchCountry == null) return;
+        // Id подписки в кабинете — по маскированной ссылке среди подписок Telegram.
         // The location switch is addressed by the service-side id, so the local subscription has
         // to be found among the Telegram-linked ones by its masked URL. Without that link there is
         // nothing to switch.
@@ -122,6 +126,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             SwitchMessage = Loc.T("awg.switch.need_link");
             return;
         }
+        // Captured before the switch because the reload below can change the connection state. A
+        // connection still being set up also counts as connected.
         // The connection state is read before the switch, because the reload below can change it.
         // Counting the busy state as well means a connection still being set up is restored too.
         var wasConnected = Main.IsConnected || Main.IsBusyState;
@@ -156,10 +162,13 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
 
     private static bool IsSubscriptionUrl(string text)
     {
+        // BOM, NBSP и нулевой ширины пробелы — из буфера после скопированной
+        // страницы — схлопнулись бы в импорт файла по невидимому префиксу.
         // Strips the BOM, the word joiner and the zero-width characters U+200B–U+200F before any
         // check, since text copied from messengers can carry them and they would make the prefix
         // test below fail.
         var t = new string(text.Where(ch => ch != '\uFEFF' && ch != '\u2060' && (ch < '\u200B' || ch > '\u200F')).ToArray()).Trim();
+        // Несколько строк — это список ключей, а не одна ссылка подписки.
         // Several lines mean a pasted config or a list, not one link, so that text goes to the
         // import path instead.
         if (t.Contains('\n')) return false;

@@ -50,6 +50,8 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
             // No active subscription or no servers gives an empty text.
             if (srv == null) return "";
             var name = string.IsNullOrEmpty(srv.Country) ? srv.Label : ServerNames.Localize(srv.Country);
+            // The country code is written as text only when there is no flag image for it, so the
+            // country is still recognisable.
             // Картинки флага может не быть — тогда код страны перед названием,
             // как в списке (ServerRow.FlagOrCode).
             if (!string.IsNullOrEmpty(srv.CountryCode) && FlagImageConverter.Load(srv.CountryCode) == null)
