@@ -121,8 +121,9 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// While the core is down, tries to reach it every few seconds; once it answers, starts again
-    /// as at launch, so the window shows the core's real state.
+    /// While the core is down, tries to reach it every few seconds, whatever a failed call sets
+    /// State to meanwhile; once it answers, starts again as at launch, so the window shows the
+    /// core's real state.
     /// </summary>
     partial void OnStateChanged(string value)
     {
@@ -135,12 +136,13 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private async Task RetryStartAsync()
     {
-        while (State == "service_down")
+        while (true)
         {
             await Task.Delay(3000);
             try { await Core.Pipe.ConnectAsync(500); }
             catch (CoreException) { continue; }
             await StartAsync();
+            if (State != "service_down") break;
         }
         _retrying = false;
     }

@@ -191,7 +191,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         ? $"{Loc.T("purchase.pay.balance")} ({Tariff!.Price:0} ₽)"
         : Loc.T("purchase.pay.balance");
 
-    /// <summary>The account subscription named with "Renew this": the one a balance payment renews.</summary>
+    /// <summary>The account subscription named with "Renew this": the one a balance payment renews while the card shows it.</summary>
     private MeSubscription? _namedRenewTarget;
 
     /// <summary>

@@ -72,6 +72,8 @@ public partial class MainWindow : Window
                         _ = vm.Subscription.LoadInfoAsync();
                     if (o.PropertyName == nameof(MainViewModel.Page) && vm.Page == "diag")
                         _ = vm.Diagnostics.LoadLogCommand.ExecuteAsync(null);
+                    if (o.PropertyName == nameof(MainViewModel.Page) && vm.Page == "settings")
+                        _ = vm.SettingsPage.CheckUpdateQuietlyAsync();
                 };
             }
         };

@@ -866,6 +866,8 @@ public sealed class CoreService
             var protocol = S(p, "protocol") == "awg" ? "awg" : "vless";
             var country = S(p, "awg_country") is { Length: > 0 } c ? c : Locations().First()!["code"]!.GetValue<string>();
             b = IssueToken(tariff, protocol, country, "account");
+            // Bought in the app: it joins the app's subscriptions as adding its link would.
+            AddSub(new Sub { Name = b.Name, Url = SubUrl(b.Token), SubTitle = "velberel.example", Backend = b });
         }
         _balanceKopecks -= price;
         return new JsonObject { ["subscription_name"] = b.Name, ["subscription_id"] = b.Id, ["balance_display"] = Balance };

@@ -66,7 +66,7 @@ public class AccountTests
     public async Task Telegram_account_is_linked_used_and_unlinked()
     {
         await using var rig = await Rig.StartAsync();
-        var window = Rig.Desktop(new MainWindow { DataContext = rig.Main });
+        var window = rig.Desktop();
         await rig.AddOursAsync();
         await rig.AddOursAsync("Zp4nW8cYe2Hs6uJd");
         var sub = rig.Main.Subscription;
@@ -122,27 +122,37 @@ public class AccountTests
         Assert.Equal(sub.Loc.T("purchase.insufficient"), sub.BalancePayMessage);   // 150 ₽ < 299 ₽
 
         sub.TopupProvider = sub.TopupProviders[0];
-        sub.SetTopupAmountCommand.Execute("500");
+        sub.SetTopupAmountCommand.Execute("1000");
         await sub.TopupCommand.ExecuteAsync(null);
         var order = (await Rig.OpenedAsync(u => u.Contains("/pay/"))).Split('/').Last();
         await rig.Call("standin.pay", new { id = order });
-        await Rig.Until(() => sub.TgBalance == "650 ₽");
+        await Rig.Until(() => sub.TgBalance == "1150 ₽");
         Assert.Equal(sub.Loc.T("tg.topup.done"), sub.TopupMessage);
 
         await sub.PayFromBalanceCommand.ExecuteAsync(null);
         Assert.StartsWith(sub.Loc.T("purchase.paid.balance") + ": 1 month · VL", sub.BalancePayMessage);
-        await Rig.Until(() => sub.TgBalance == "351 ₽" && sub.TgSubscriptions.Count == 2);
+        await Rig.Until(() => sub.TgBalance == "851 ₽" && sub.TgSubscriptions.Count == 2);
         var bought = sub.TgSubscriptions[1];
-        Assert.False(bought.InApp);
+        Assert.Contains(rig.Main.Subscriptions, s => bought.MatchesMasked(s.MaskedUrl));   // in the app as well
 
-        // "Renew this" on the one not in the app renews that one, not the active card's.
+        // Taken out of the app, it stays on the account; "Renew this" renews that one, not the active card's.
+        await sub.Rows.Single(r => bought.MatchesMasked(r.View.MaskedUrl)).RemoveCommand.ExecuteAsync(null);
+        await Rig.Until(() => !sub.TgSubscriptions.Single(s => s.Id == bought.Id).InApp);
+        bought = sub.TgSubscriptions.Single(s => s.Id == bought.Id);
         var (boughtEnds, activeEnds) = (bought.EndsAt, sub.TgSubscriptions[0].EndsAt);
         await bought.RenewThisCommand.ExecuteAsync(null);
         sub.Tariff = sub.Tariffs.Single(t => t.Code == "m1");
         await sub.PayFromBalanceCommand.ExecuteAsync(null);
-        await Rig.Until(() => sub.TgBalance == "52 ₽");
+        await Rig.Until(() => sub.TgBalance == "552 ₽");
         Assert.NotEqual(boughtEnds, sub.TgSubscriptions.Single(s => s.Id == bought.Id).EndsAt);
         Assert.Equal(activeEnds, sub.TgSubscriptions[0].EndsAt);
+        // The reloaded card no longer shows it as the target: the next payment renews the active card's.
+        boughtEnds = sub.TgSubscriptions.Single(s => s.Id == bought.Id).EndsAt;
+        sub.Tariff = sub.Tariffs.Single(t => t.Code == "m1");
+        await sub.PayFromBalanceCommand.ExecuteAsync(null);
+        await Rig.Until(() => sub.TgBalance == "253 ₽");
+        Assert.NotEqual(activeEnds, sub.TgSubscriptions[0].EndsAt);
+        Assert.Equal(boughtEnds, sub.TgSubscriptions.Single(s => s.Id == bought.Id).EndsAt);
         bought = sub.TgSubscriptions.Single(s => s.Id == bought.Id);
         await bought.AddToAppCommand.ExecuteAsync(null);
         Assert.True(rig.Main.ActiveSubscription!.Ours);

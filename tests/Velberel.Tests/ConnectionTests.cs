@@ -24,34 +24,35 @@ public class ConnectionTests
     [AvaloniaFact]
     public async Task Start_connects_by_itself_when_auto_connect_is_on()
     {
-        await using (var first = await Rig.StartAsync())
+        await using var rig = await Rig.StartAsync();
+        // The app is started again against a core that has a subscription and auto_connect on.
+        await rig.AddOursAsync();
+        await rig.Call("settings.set", new { auto_connect = true });
+        var second = new Velberel.UI.ViewModels.MainViewModel(new Velberel.UI.Services.CoreClient(new Velberel.UI.Services.PipeClient()));
+        try
         {
-            // The app is started against a core that has a subscription and auto_connect on.
-            await first.AddOursAsync();
-            await first.Call("settings.set", new { auto_connect = true });
-            var second = new Velberel.UI.ViewModels.MainViewModel(new Velberel.UI.Services.CoreClient(new Velberel.UI.Services.PipeClient()));
             await second.StartAsync();
             await Rig.Until(() => second.State == "connected");
-            await second.Core.Pipe.DisposeAsync();
         }
+        finally { await Rig.EndAsync(second.Core.Pipe); }
     }
 
-    // Started before the core: the service is down, then the core is picked up once it starts.
+    // Started before the core: the service is down, Connect pressed meanwhile fails, and the core is
+    // picked up once it starts.
     [AvaloniaFact]
     public async Task Start_without_a_core_reports_the_service_down_until_it_starts()
     {
-        var pipe = "velberel-late-" + Guid.NewGuid().ToString("N")[..8];
-        var vm = new Velberel.UI.ViewModels.MainViewModel(new Velberel.UI.Services.CoreClient(new Velberel.UI.Services.PipeClient(pipe)));
-        await vm.StartAsync();
-        Assert.Equal("service_down", vm.State);
+        await using var rig = new Rig();
+        var vm = rig.Main;
+        await Rig.Until(() => vm.State == "service_down");
         Assert.Equal("Cannot reach the Velberel service", vm.ToastText);
         Assert.False(vm.Settings.MinimizeToTray);
+        await vm.ConnectCommand.ExecuteAsync(null);
+        await Task.Delay(3500);   // longer than a retry's wait: the core comes after the next try
 
-        using var stop = new CancellationTokenSource();
-        var core = new Velberel.StandIn.CoreService(Path.Combine(AppContext.BaseDirectory, "backend.json"), Path.Combine(Rig.Home, pipe));
-        _ = new Velberel.StandIn.PipeServer(pipe, core).RunAsync(stop.Token);
+        await rig.StartCoreAsync();
         await Rig.Until(() => vm.State == "disconnected" && vm.CoreVersion == "2.4.0");
         Assert.True(vm.Settings.MinimizeToTray);   // the core's settings, read once it answered
-        await vm.Core.Pipe.DisposeAsync();
+        await rig.StartedAsync();
     }
 }

@@ -13,7 +13,7 @@ public class PurchaseTests
     public async Task Renewal_waits_for_the_payment_and_extends_the_term()
     {
         await using var rig = await Rig.StartAsync();
-        Rig.Desktop(new MainWindow { DataContext = rig.Main });
+        rig.Desktop();
         await rig.AddOursAsync();
         var sub = rig.Main.Subscription;
         Assert.True(sub.IsRenewMode);
@@ -73,6 +73,7 @@ public class PurchaseTests
     [AvaloniaFact]
     public async Task Payment_window_falls_back_to_the_browser()
     {
+        await using var rig = await Rig.StartAsync();
         Loc.Instance.Language = "en";
         var url = "http://127.0.0.1:9/pay/ord-" + Guid.NewGuid().ToString("N")[..6];
         var window = new PaymentWindow(url, "Renewal");

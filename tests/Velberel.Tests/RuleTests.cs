@@ -34,9 +34,10 @@ public class RuleTests
         Loc.Instance.Language = "en";
     }
 
-    [Fact]
-    public void Api_text_goes_through_its_stages_in_english_only()
+    [AvaloniaFact]   // the language changes on the UI thread, where the App's texts follow it
+    public async Task Api_text_goes_through_its_stages_in_english_only()
     {
+        await using var rig = await Rig.StartAsync();
         ApiText.Load(Json("""
             {"api_text": {"en": {"Проверка": "Checking", "секунд": "seconds"},
                           "patterns": [{"pattern": "(\\d+) сек\\b", "en": "$1 s"}, {"pattern": "(", "en": "broken"}],
@@ -53,9 +54,10 @@ public class RuleTests
         Loc.Instance.Language = "en";
     }
 
-    [Fact]
-    public void Loc_resolves_languages_and_maps_error_codes()
+    [AvaloniaFact]   // the language changes on the UI thread, where the App's texts follow it
+    public async Task Loc_resolves_languages_and_maps_error_codes()
     {
+        await using var rig = await Rig.StartAsync();
         Assert.Equal("ru", Loc.Resolve("ru"));
         Assert.Equal("en", Loc.Resolve("en"));
         var before = System.Globalization.CultureInfo.CurrentUICulture;
@@ -84,9 +86,10 @@ public class RuleTests
         Assert.Equal("", new ProviderProfile().SupportTarget);
     }
 
-    [Fact]
-    public void Diag_verdicts_become_latency_texts()
+    [AvaloniaFact]   // the language changes on the UI thread, where the App's texts follow it
+    public async Task Diag_verdicts_become_latency_texts()
     {
+        await using var rig = await Rig.StartAsync();
         Loc.Instance.Language = "en";
         var item = new ServerItem(new Server { Title = "A" });
         item.ApplyDiag(Json("""{"verdict":"ok","tcp_ms":45600000,"tls_ms":58900000}"""), Loc.Instance);

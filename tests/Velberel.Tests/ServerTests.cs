@@ -36,7 +36,7 @@ public class ServerTests
         Assert.Equal("unreachable", far.Verdict);                  // not loopback: never contacted
         open.Stop();
 
-        var window = Rig.Desktop(new MainWindow { DataContext = rig.Main });
+        var window = rig.Desktop();
         ServerParamsWindow.Show(window, rig.Main.Servers[0].Server);
         var dialog = window.OwnedWindows.Single();
         var buttons = dialog.GetLogicalDescendants().OfType<Button>().ToList();

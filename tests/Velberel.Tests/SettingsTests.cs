@@ -67,6 +67,9 @@ public class SettingsTests
     {
         await using var rig = await Rig.StartAsync();
         var settings = rig.Main.SettingsPage;
+        rig.Desktop();
+        rig.Main.NavigateCommand.Execute("settings");   // opening the page checks for an update quietly
+        await Rig.Until(() => rig.Main.UpdateBannerText != "");
         await Rig.Until(() => settings.GeoText.StartsWith(settings.Loc.T("settings.geo.ok")));
         await settings.RefreshGeoCommand.ExecuteAsync(null);
         Assert.False(settings.GeoBusy);

@@ -17,7 +17,7 @@ public class StartTests
         Assert.Equal("2.4.0", vm.CoreVersion);
         Assert.Equal("disconnected", vm.State);
 
-        var window = Rig.Desktop(new MainWindow { DataContext = vm });
+        var window = rig.Desktop();
         foreach (var page in new[] { "servers", "subscription", "settings", "diag", "connect" })
         {
             vm.NavigateCommand.Execute(page);

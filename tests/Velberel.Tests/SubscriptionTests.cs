@@ -33,7 +33,7 @@ public class SubscriptionTests
         Assert.Equal("Мой VPN", rig.Main.ActiveSubscription!.DisplayName);
         Assert.Equal("↑ 1 KB  ↓ 2 KB", sub.TrafficText);
 
-        var window = Rig.Desktop(new MainWindow { DataContext = rig.Main });
+        var window = rig.Desktop();
         await TopLevel.GetTopLevel(window)!.Clipboard!.SetTextAsync(" https://api.velberel.example/api/v1/sub/k7Qm2xVb9TnR4wLp\n");
         await sub.PasteFromClipboardCommand.ExecuteAsync(null);
         Assert.Equal("", sub.Message);
@@ -62,7 +62,7 @@ public class SubscriptionTests
     public async Task Camera_scan_adds_the_link_and_a_config_is_imported()
     {
         await using var rig = await Rig.StartAsync();
-        var window = Rig.Desktop(new MainWindow { DataContext = rig.Main });
+        var window = rig.Desktop();
         Environment.SetEnvironmentVariable("VELBEREL_CAMERA_IMAGE", QrPng("https://api.velberel.example/api/v1/sub/Zp4nW8cYe2Hs6uJd"));
         try
         {
@@ -85,6 +85,7 @@ public class SubscriptionTests
     [AvaloniaFact]
     public async Task Camera_window_without_a_camera_says_so()
     {
+        await using var rig = await Rig.StartAsync();
         Environment.SetEnvironmentVariable("VELBEREL_CAMERA_IMAGE", null);
         var dialog = new CameraQrWindow();
         dialog.Show();

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -13,6 +14,8 @@ using Velberel.UI.Services;
 using Velberel.UI.ViewModels;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Velberel.Tests.TestApp))]
+// Each test gets an App and a UI dispatcher of its own; the Rig ends what the App started before the test returns.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerTest)]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Velberel.Tests;
@@ -22,20 +25,23 @@ public static class TestApp
     /// <summary>The program's own App (styles, brushes) on Avalonia's headless platform.</summary>
     public static AppBuilder BuildAvaloniaApp()
     {
-        var builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // Before App joins its parts, the pipe its PipeClient takes from VELBEREL_PIPE is a new one:
+        // only the core this test starts serves it.
+        var builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(_ => Environment.SetEnvironmentVariable("VELBEREL_PIPE", Rig.NewPipeName()));
         // What SetupWithLifetime would do, on the setup the headless session runs itself.
-        typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(builder, Lifetime);
         return builder;
     }
 
-    /// <summary>The program's desktop lifetime, never started: a test sets its main window; App starts on it.</summary>
+    /// <summary>The program's desktop lifetime, never started: App sets its main window on it.</summary>
     public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
 }
 
 /// <summary>
-/// A stand-in core on a pipe of the test's own (VELBEREL_PIPE), the app's MainViewModel over a real
-/// PipeClient to it, and a control client for the calls only a test makes.
+/// The App's own MainViewModel (over the PipeClient App gave it), a stand-in core that serves that
+/// pipe, and a control client for the calls only a test makes. Disposing it ends them all.
 /// </summary>
 public sealed class Rig : IAsyncDisposable
 {
@@ -43,6 +49,7 @@ public sealed class Rig : IAsyncDisposable
     public static string OpenedLog => Path.Combine(Home, "opened.txt");
 
     private readonly CancellationTokenSource _stop = new();
+    private readonly CoreService _core;
     private readonly Pages _pages;
     public readonly PipeClient Control;
     public readonly MainViewModel Main;
@@ -58,27 +65,42 @@ public sealed class Rig : IAsyncDisposable
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Home, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
+    public static string NewPipeName() => "velberel-test-" + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>Takes the App's view model; its core is made, but serves the pipe only from StartCoreAsync.</summary>
     public Rig()
     {
         File.Delete(OpenedLog);
-        var pipe = "velberel-test-" + Guid.NewGuid().ToString("N")[..8];
-        Environment.SetEnvironmentVariable("VELBEREL_PIPE", pipe);
-        var core = new CoreService(Path.Combine(AppContext.BaseDirectory, "backend.json"), Path.Combine(Home, pipe));
-        _pages = new Pages(core, 0);
-        _ = new PipeServer(pipe, core).RunAsync(_stop.Token);
-        Control = new PipeClient(pipe);
-        Main = new MainViewModel(new CoreClient(new PipeClient()));
+        Main = (MainViewModel)TestApp.Lifetime.MainWindow!.DataContext!;
+        _core = new CoreService(Path.Combine(AppContext.BaseDirectory, "backend.json"), Path.Combine(Home, Main.Core.Pipe.Name));
+        _pages = new Pages(_core, 0);
+        Control = new PipeClient(Main.Core.Pipe.Name);
         Loc.Instance.Language = "en";
     }
 
-    /// <summary>Starts the app's view model as App does, optionally after setting core settings.</summary>
+    /// <summary>The core starts serving the App's pipe, with the settings given already set in it.</summary>
+    public async Task StartCoreAsync(object? settings = null)
+    {
+        if (settings != null) await _core.HandleLineAsync(JsonSerializer.Serialize(new { id = 0, method = "settings.set", @params = settings }));
+        _ = new PipeServer(Main.Core.Pipe.Name, _core).RunAsync(_stop.Token);
+    }
+
+    /// <summary>Serves the App's pipe and waits until the App's start has read the core.</summary>
     public static async Task<Rig> StartAsync(object? settings = null)
     {
         var rig = new Rig();
-        if (settings != null) await rig.Control.InvokeAsync("settings.set", settings);
-        await rig.Main.StartAsync();
+        await rig.StartCoreAsync(settings);
+        await rig.StartedAsync();
         return rig;
     }
+
+    /// <summary>The App's start is over once its last call (geo.ensure) has reached the core and been answered.</summary>
+    public Task StartedAsync() => UntilAsync(async () =>
+        (await _core.HandleLineAsync("""{"id":0,"method":"logs.tail"}""")).Contains("call geo.ensure") && Idle(Main.Core.Pipe));
+
+    /// <summary>True when every call made over the client has had its answer.</summary>
+    public static bool Idle(PipeClient pipe) =>
+        ((System.Collections.ICollection)typeof(PipeClient).GetField("_pending", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pipe)!).Count == 0;
 
     public Task<JsonElement> Call(string method, object? p = null) => Control.InvokeAsync(method, p);
 
@@ -106,12 +128,40 @@ public sealed class Rig : IAsyncDisposable
         return Opened().Last(fits);
     }
 
+    /// <summary>
+    /// Ends what the test and its App started, on this test's dispatcher: the calls still under way
+    /// are answered, windows that close themselves have closed, the clients are closed and their
+    /// read loops over, the core stops, and the App's and its windows' handlers leave Loc.
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
-        await Main.Core.Pipe.DisposeAsync();
-        await Control.DisposeAsync();
-        _pages.Dispose();
+        await Until(() => Idle(Main.Core.Pipe) && !TestApp.Lifetime.Windows.OfType<Velberel.UI.Views.PaymentWindow>().Any());
+        await EndAsync(Main.Core.Pipe);
+        await EndAsync(Control);
         _stop.Cancel();
+        _pages.Dispose();
+        Dispatcher.UIThread.RunJobs();
+        var handlers = (System.ComponentModel.PropertyChangedEventHandler?)typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject)
+            .GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Loc.Instance);
+        foreach (var handler in handlers?.GetInvocationList() ?? [])
+            if ((handler.Target?.GetType() ?? handler.Method.DeclaringType)!.Assembly == typeof(App).Assembly)
+                Loc.Instance.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)handler;
+        Loc.Instance.Language = "en";
+    }
+
+    /// <summary>
+    /// Closes a client while its core still serves it: the view model's handlers let go first, so
+    /// nothing is posted to the dispatcher after the test; returns once its read loop has ended.
+    /// </summary>
+    public static async Task EndAsync(PipeClient pipe)
+    {
+        foreach (var name in new[] { nameof(PipeClient.EventReceived), nameof(PipeClient.Disconnected) })
+            typeof(PipeClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(pipe, null);
+        var ended = new TaskCompletionSource();
+        pipe.Disconnected += () => ended.TrySetResult();
+        var open = pipe.IsConnected;
+        await pipe.DisposeAsync();
+        if (open) await ended.Task.WaitAsync(TimeSpan.FromSeconds(15));
     }
 
     /// <summary>Runs the UI dispatcher until the condition holds (events arrive through it).</summary>
@@ -146,10 +196,10 @@ public sealed class Rig : IAsyncDisposable
         }
     }
 
-    /// <summary>Makes the window the desktop main window, as the program's lifetime does.</summary>
-    public static Window Desktop(Window window)
+    /// <summary>Shows the App's main window, as the program's lifetime does at start.</summary>
+    public Window Desktop()
     {
-        TestApp.Lifetime.MainWindow = window;
+        var window = TestApp.Lifetime.MainWindow!;
         window.Show();
         return window;
     }
