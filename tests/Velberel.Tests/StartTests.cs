@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Velberel.UI.Services;
-using Velberel.UI.Views;
 using Xunit;
 
 namespace Velberel.Tests;

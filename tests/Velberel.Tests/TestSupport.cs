@@ -51,6 +51,7 @@ public sealed class Rig : IAsyncDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly CoreService _core;
     private readonly Pages _pages;
+    private Task? _server;
     public readonly PipeClient Control;
     public readonly MainViewModel Main;
 
@@ -82,7 +83,7 @@ public sealed class Rig : IAsyncDisposable
     public async Task StartCoreAsync(object? settings = null)
     {
         if (settings != null) await _core.HandleLineAsync(JsonSerializer.Serialize(new { id = 0, method = "settings.set", @params = settings }));
-        _ = new PipeServer(Main.Core.Pipe.Name, _core).RunAsync(_stop.Token);
+        _server = new PipeServer(Main.Core.Pipe.Name, _core).RunAsync(_stop.Token);
     }
 
     /// <summary>Serves the App's pipe and waits until the App's start has read the core.</summary>
@@ -139,6 +140,7 @@ public sealed class Rig : IAsyncDisposable
         await EndAsync(Main.Core.Pipe);
         await EndAsync(Control);
         _stop.Cancel();
+        if (_server != null) await _server;
         _pages.Dispose();
         Dispatcher.UIThread.RunJobs();
         var handlers = (System.ComponentModel.PropertyChangedEventHandler?)typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject)
