@@ -63,7 +63,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
             // The account subscription the user named with "Renew this" comes first while the card
             // still shows it as the target, then the linked active card, then a picked account
             // subscription; empty means no target.
-            var named = _namedRenewTarget != null && _namedRenewTarget.Id == RenewTarget?.Id ? _namedRenewTarget.Id : null;
+            var named = RenewTarget?.Id is { } shown && shown == _namedRenewTarget?.Id ? shown : null;
             var targetId = named ?? RenewTargetId ?? RenewTarget?.Id ?? "";
             // Captured before paying, because the reloads below refresh TgSubscriptions and the
             // target would then read as active.
