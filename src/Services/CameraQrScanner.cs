@@ -103,6 +103,12 @@ public sealed class CameraQrScanner : IAsyncDisposable
             {
                 candidate.Dispose();
             }
+            catch
+            {
+                // Shared access failed too: the candidate is released before the error goes on.
+                candidate.Dispose();
+                throw;
+            }
         }
         // Reached only if both modes failed without throwing, which leaves _capture unset.
         if (_capture == null) throw new InvalidOperationException("busy");

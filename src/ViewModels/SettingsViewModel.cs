@@ -53,8 +53,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
     /// Текст прогресса дублируется в MainViewModel.
     public void OnUpdateProgress(int percent, long done, long total)
     {
-        // At 100 the download is done, so the duplicated text in MainViewModel is cleared.
-        if (percent < 0) { UpdateDownloading = false; return; }
+        // An aborted download (below 0) and a finished one (100) clear the duplicated text in MainViewModel.
+        if (percent < 0) { UpdateDownloading = false; Main.UpdateProgressText = ""; return; }
         UpdateDownloading = percent < 100;
         UpdatePercent = Math.Clamp(percent, 0, 100);
         // For example percent 50, done 5242880 and total 10485760 give 5.0 of 10.0 MB.
@@ -118,8 +118,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
             await Task.Delay(800);
             (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
         }
-        catch (CoreException ex) { UpdateText = Loc.Error(ex.Code, ex.Message); }
-        catch (Exception ex) { UpdateText = ex.Message; }
+        catch (CoreException ex) { UpdateDownloading = false; Main.UpdateProgressText = ""; UpdateText = Loc.Error(ex.Code, ex.Message); }
+        catch (Exception ex) { UpdateDownloading = false; Main.UpdateProgressText = ""; UpdateText = ex.Message; }
     }
 
     /// Строка в одинарных кавычках PowerShell: кавычка внутри удваивается.

@@ -37,8 +37,8 @@ public partial class CameraQrWindow : Window
         };
 
         Opened += async (_, _) => await StartAsync();
-        // The scanner is released only when the window closes, whether by result or cancel.
-        Closed += async (_, _) => await _scanner.DisposeAsync();
+        // The scanner and the preview bitmap are released only when the window closes, whether by result or cancel.
+        Closed += async (_, _) => { await _scanner.DisposeAsync(); _bitmap?.Dispose(); _bitmap = null; };
     }
 
     private async System.Threading.Tasks.Task StartAsync()

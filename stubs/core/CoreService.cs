@@ -147,6 +147,12 @@ public sealed class CoreService
         {
             return new JsonObject { ["id"] = id, ["error"] = new JsonObject { ["code"] = "bad_request", ["message"] = e.Message } }.ToJsonString();
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // A file in the data folder could not be written (an installer, the routing files): the call fails.
+            Log($"error io {e.Message}");
+            return new JsonObject { ["id"] = id, ["error"] = new JsonObject { ["code"] = "io", ["message"] = e.Message } }.ToJsonString();
+        }
     }
 
     private async Task<JsonNode?> DispatchAsync(string method, JsonObject p)

@@ -80,6 +80,13 @@ public class SettingsTests
         Assert.True(settings.HasUpdate);
         Assert.Equal("Version 2.5.0 is available — click to update", rig.Main.UpdateBannerText);
 
+        // A download that fails shows the core's error in place of the progress.
+        var blocked = Directory.CreateDirectory(Path.Combine(Rig.Home, rig.Main.Core.Pipe.Name, "velberel-setup-2.5.0.exe"));
+        await settings.DownloadUpdateCommand.ExecuteAsync(null);
+        Assert.False(settings.UpdateDownloading);
+        Assert.Contains("velberel-setup-2.5.0.exe", settings.UpdateText);
+        blocked.Delete();
+
         var path = (await rig.Main.Core.UpdateDownloadAsync()).GetProperty("path").GetString()!;
         Assert.True(File.Exists(path));
         await Rig.Until(() => settings.UpdatePercent == 100);
