@@ -81,7 +81,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         });
     }
 
-    /// SCR-005 camera — scans live from the chosen camera; no file dialog. The found
+    /// Scans live from the chosen camera; no file dialog. The found
     /// link is added immediately and the window also closes.
     [RelayCommand]
     public async Task ScanQrCameraAsync()

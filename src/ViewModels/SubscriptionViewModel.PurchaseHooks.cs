@@ -77,11 +77,4 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanRenewHere));
         OnPropertyChanged(nameof(NeedsRenewTargetPick));
     }
-
-    public sealed partial record Country
-    {
-        private readonly string Code2;
-        private readonly string Name2;
-        private readonly string Flag2;
-    }
 }
