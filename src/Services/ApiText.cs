@@ -70,8 +70,8 @@ public static class ApiText
             return tv + tm.Groups[2].Value;
         // Every map key is replaced as a substring, in dictionary order, so a short key can
         // rewrite part of a longer one before the longer key is tried.
-        foreach (var (zh, en) in _en)
-            t = t.Replace(zh, en, StringComparison.Ordinal);  // substrings inside sentences
+        foreach (var (phrase, en) in _en)
+            t = t.Replace(phrase, en, StringComparison.Ordinal);  // substrings inside sentences
         foreach (var (re, en) in _patterns)
             t = re.Replace(t, en);
         return t;

@@ -71,10 +71,8 @@ public sealed class CameraQrScanner : IAsyncDisposable
     public async Task StartAsync()
     {
         // Pick the group exposing a colour stream instead of blindly taking index 0.
-        var pick = await PickColorSourceAsync()
+        var (group, info) = await PickColorSourceAsync()
             ?? throw new InvalidOperationException("no-camera");
-        var group = pick.Item1;
-        var info = pick.Item2;
 
         // Try exclusive control first; fall back to shared read-only access
         // when the camera is already held elsewhere.

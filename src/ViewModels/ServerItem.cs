@@ -53,14 +53,13 @@ public sealed partial class ServerItem(Server server) : ObservableObject
         long tls = r.Num("tls_ms") / 1_000_000;
         // For "ok" the larger of the two timings is shown; an unknown verdict leaves latency
         // empty.
-        string lat = v switch
+        Latency = v switch
         {
             "ok" => $"{Math.Max(tcp, tls)} ms",
             "tcp_only" => loc.T("servers.tcp_only"),
             "unreachable" => loc.T("servers.unreachable"),
             _ => "",
         };
-        Latency = lat;
         Verdict = v;
     }
 }

@@ -473,8 +473,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             if (DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal, out var at) && at.Year > 2000)
             {
-                var local = at.ToLocalTime();
-                date = local.ToString(Loc.Language == "en" ? "yyyy-MM-dd HH:mm" : "dd.MM.yyyy HH:mm");
+                date = at.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd HH:mm" : "dd.MM.yyyy HH:mm");
             }
             else date = "";
             GeoText = present

@@ -136,11 +136,11 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         if (type == "subscriptionChanged")
         {
             // TG-bind event: engine reports a new shortId after linking.
-            var sid = payload?.Str("shortId");
+            var shortId = payload?.Str("shortId");
             // The short id is applied only when the event carries one; the linked state is set
             // either way.
-            if (!string.IsNullOrEmpty(sid))
-                _ = await Main.Core.ApplyShortIdAsync(sid);
+            if (!string.IsNullOrEmpty(shortId))
+                await Main.Core.ApplyShortIdAsync(shortId);
 
             TgLinked = true;
             TgCode = "";

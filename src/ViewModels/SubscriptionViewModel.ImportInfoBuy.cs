@@ -257,9 +257,8 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         // the metadata lacks a key.
         if (!string.IsNullOrEmpty(meta.WebPageUrl)) CabinetUrl = meta.WebPageUrl;
         if (!string.IsNullOrEmpty(meta.SupportUrl)) SupportUrl = meta.SupportUrl;
-        var sub_info = meta.SubInfo;
         // The button link is used as the cabinet link only when no web page URL has filled it.
-        if (sub_info?.ButtonLink is { Length: > 0 } link && string.IsNullOrEmpty(CabinetUrl))
+        if (meta.SubInfo?.ButtonLink is { Length: > 0 } link && string.IsNullOrEmpty(CabinetUrl))
             CabinetUrl = link;
     }
 

@@ -19,8 +19,7 @@ public sealed partial class SubscriptionViewModel : ViewModelBase
         if (!DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeUniversal, out var d))
             return iso;
-        var local = d.ToLocalTime();
-        return local.ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy");
+        return d.ToLocalTime().ToString(Loc.Language == "en" ? "yyyy-MM-dd" : "dd.MM.yyyy");
     }
 
     /// <summary>

@@ -25,11 +25,11 @@ public partial class PaymentWindow : Window
     {
         InitializeComponent();
         _url = url;
-        var h = Loc.Instance;
-        Title = h.T("payment.window_title");
-        TitleText.Text = string.IsNullOrEmpty(title) ? h.T("payment.title") : title;
-        StatusText.Text = h.T("payment.opening");
-        BrowserButton.Content = h.T("payment.open_browser");
+        var loc = Loc.Instance;
+        Title = loc.T("payment.window_title");
+        TitleText.Text = string.IsNullOrEmpty(title) ? loc.T("payment.title") : title;
+        StatusText.Text = loc.T("payment.opening");
+        BrowserButton.Content = loc.T("payment.open_browser");
         // The host is created only once the window has opened, not in the constructor.
         Opened += (_, _) => Attach();
     }

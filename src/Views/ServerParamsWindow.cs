@@ -50,11 +50,10 @@ public static class ServerParamsWindow
                 TextWrapping = TextWrapping.Wrap,
             });
             box.Content = content;
-            var captured = box;
             // Screen readers announce the parameter name rather than reading out the value.
-            Avalonia.Automation.AutomationProperties.SetName(captured, p.Name);
-            captured.Click += (_, _) => CopyTextAsync(win!, status, loc, value);
-            list.Children.Add(captured);
+            Avalonia.Automation.AutomationProperties.SetName(box, p.Name);
+            box.Click += (_, _) => CopyTextAsync(win!, status, loc, value);
+            list.Children.Add(box);
         }
 
         var copyAll = new Button { Content = loc.T("server.params.copy_all") };
