@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.IO.Pipes;
 using Velberel.UI.Models;
 
 namespace Velberel.UI.Services;

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Velberel.UI.Models;
-using Velberel.UI.Services;
 
 namespace Velberel.UI.ViewModels;
 

@@ -2,14 +2,12 @@ using System;
 
 
 
-using System.Runtime.InteropServices;
 
 using System.Text.Json;
 
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using CommunityToolkit.Mvvm.Input;
 
 using Velberel.UI.Models;
 

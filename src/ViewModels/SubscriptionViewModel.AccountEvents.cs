@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using Velberel.UI.Models;
 using Velberel.UI.Services;
 

@@ -1,11 +1,4 @@
 #pragma warning disable CS8618
-using CommunityToolkit.Mvvm.ComponentModel;
-using Velberel.UI.Services;
-using System.Net.Http.Json;
-using System.Text.Json;
-using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
-using Avalonia.Threading;
 
 namespace Velberel.UI.ViewModels;
 

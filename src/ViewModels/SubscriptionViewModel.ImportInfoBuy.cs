@@ -1,10 +1,8 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Velberel.UI.Models;
 using Velberel.UI.Services;

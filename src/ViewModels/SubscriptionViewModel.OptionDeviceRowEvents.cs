@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Velberel.UI.Models;
 using Velberel.UI.Services;
 
 namespace Velberel.UI.ViewModels;

@@ -1,8 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
-using System.Text.Json;
-using Avalonia.Controls;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Velberel.UI.Models;
 using Velberel.UI.Services;

@@ -5,15 +5,9 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Primitives;
-using Avalonia.Threading;
-using Avalonia.Media.Imaging;
-using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.Input;
-using Velberel.UI.Models;
 using Velberel.UI.Services;
 using Velberel.UI.Views;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Velberel.UI.Converters;
-using Velberel.UI.Models;
 using Velberel.UI.Services;
 
 namespace Velberel.UI.ViewModels;

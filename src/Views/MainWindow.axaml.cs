@@ -1,13 +1,8 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
 using Velberel.UI.Services;
 using Velberel.UI.ViewModels;
-using Velberel.UI.Views;
 
 namespace Velberel.UI.Views;
 

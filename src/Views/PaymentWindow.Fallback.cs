@@ -1,7 +1,5 @@
 using System;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Velberel.UI.Services;
 
