@@ -1,28 +1,13 @@
 using System;
-
-
-
-
 using System.Text.Json;
-
-
 using CommunityToolkit.Mvvm.ComponentModel;
-
-
 using Velberel.UI.Models;
-
 using Velberel.UI.Services;
-
-
 
 namespace Velberel.UI.ViewModels;
 
-
-
 public sealed partial class ServerItem(Server server) : ObservableObject
-
 {
-
     public Server Server { get; } = server;
 
     public string Title { get => Server.Title; }

@@ -2,7 +2,7 @@ namespace Velberel.UI.ViewModels;
 
 public sealed partial class SubscriptionViewModel : ViewModelBase
 {
-    public sealed partial record Country(string Code, string Flag, string Name)
+    public sealed record Country(string Code, string Flag, string Name)
     {
         /// <summary>
         /// A country without a flag is titled by its name alone.

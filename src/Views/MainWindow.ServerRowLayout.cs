@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
-    private partial class MainWindowLayout
+    private class MainWindowLayout
     {
         /// <summary>
         /// Builds one server row; every binding path resolves against the row's DataContext, not
