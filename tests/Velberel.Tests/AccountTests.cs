@@ -7,7 +7,7 @@ namespace Velberel.Tests;
 
 public class AccountTests
 {
-    // Job 7: the device list, and unbinding with a second press to confirm.
+    // The device list, and unbinding with a second press to confirm.
     [AvaloniaFact]
     public async Task Devices_are_listed_and_unbound_after_confirmation()
     {
@@ -31,7 +31,7 @@ public class AccountTests
         Assert.DoesNotContain(sub.Devices, d => d.Hwid == phone.Hwid);
     }
 
-    // Job 8: VLESS → AWG with a country, then the AWG country is changed.
+    // VLESS → AWG with a country, then the AWG country is changed.
     [AvaloniaFact]
     public async Task Protocol_and_awg_country_are_switched()
     {
@@ -60,7 +60,7 @@ public class AccountTests
         Assert.Equal("FI · Finland", sub.CurrentCountryText);   // no flag picture: the code stands in
     }
 
-    // Job 10: link Telegram, the account panel, claim, auto-renew, an account event, log out everywhere.
+    // Link Telegram, the account panel, claim, auto-renew, an account event, log out everywhere.
     [AvaloniaFact]
     public async Task Telegram_account_is_linked_used_and_unlinked()
     {
@@ -107,7 +107,7 @@ public class AccountTests
         Assert.Empty(rig.Main.AccountNames);
     }
 
-    // Job 10: top up the balance, then pay a tariff from it; too little balance is refused.
+    // Top up the balance, then pay a tariff from it; too little balance is refused.
     [AvaloniaFact]
     public async Task Balance_is_topped_up_and_spent()
     {
@@ -157,7 +157,7 @@ public class AccountTests
         Assert.True(rig.Main.ActiveSubscription!.Ours);
     }
 
-    // Job 11: the deletion request goes once; a second one is reported as already on file.
+    // The deletion request goes once; a second one is reported as already on file.
     [AvaloniaFact]
     public async Task Account_deletion_is_requested_once()
     {

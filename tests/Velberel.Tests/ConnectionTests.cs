@@ -5,7 +5,7 @@ namespace Velberel.Tests;
 
 public class ConnectionTests
 {
-    // Job 2: connect and disconnect, with the state the core reports.
+    // Connect and disconnect, with the state the core reports.
     [AvaloniaFact]
     public async Task Connect_and_disconnect_follow_the_core_state()
     {
@@ -20,7 +20,7 @@ public class ConnectionTests
         await Rig.Until(() => rig.Main.State == "disconnected");
     }
 
-    // Job 2: auto-connect at start when the setting is on.
+    // Auto-connect at start when the setting is on.
     [AvaloniaFact]
     public async Task Start_connects_by_itself_when_auto_connect_is_on()
     {

@@ -8,7 +8,7 @@ namespace Velberel.Tests;
 
 public class PurchaseTests
 {
-    // Job 9: renewal with a promo code; the payment stays unpaid until it is paid, then the term grows.
+    // Renewal with a promo code; the payment stays unpaid until it is paid, then the term grows.
     [AvaloniaFact]
     public async Task Renewal_waits_for_the_payment_and_extends_the_term()
     {
@@ -33,7 +33,7 @@ public class PurchaseTests
         Assert.Equal(sub.Loc.T("sub.renew.paid"), sub.PaymentStatus);
     }
 
-    // Job 9: a new subscription by e-mail checkout; a pending order is cancelled; the trial is given once.
+    // A new subscription by e-mail checkout; a pending order is cancelled; the trial is given once.
     [AvaloniaFact]
     public async Task Purchase_by_email_adds_the_subscription_and_the_trial_is_given_once()
     {
@@ -69,7 +69,7 @@ public class PurchaseTests
         Assert.Equal(sub.Loc.T("err.tempkey.rate_limited"), sub.Message);
     }
 
-    // Job 14: the payment page cannot be embedded here, so it opens in the browser and the window closes.
+    // The payment page cannot be embedded here, so it opens in the browser and the window closes.
     [AvaloniaFact]
     public async Task Payment_window_falls_back_to_the_browser()
     {

@@ -15,7 +15,7 @@ public class RuleTests
     private static T Private<T>(string name, params object[] args) =>
         (T)typeof(SubscriptionViewModel).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
 
-    // Job 15: UI texts in both languages, API texts and server names from the core's dictionaries.
+    // UI texts in both languages, API texts and server names from the core's dictionaries.
     [AvaloniaFact]
     public async Task Texts_follow_the_language_and_the_core_dictionaries()
     {

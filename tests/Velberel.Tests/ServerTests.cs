@@ -12,7 +12,7 @@ namespace Velberel.Tests;
 
 public class ServerTests
 {
-    // Job 3: select a server, check latency through diag.run, open the parameters window and copy.
+    // Select a server, check latency through diag.run, open the parameters window and copy.
     [AvaloniaFact]
     public async Task Servers_are_selected_checked_and_their_parameters_copied()
     {

@@ -5,7 +5,7 @@ namespace Velberel.Tests;
 
 public class SettingsTests
 {
-    // Job 12: every change goes to the core; a connection setting changed while connected asks for a reconnect.
+    // Every change goes to the core; a connection setting changed while connected asks for a reconnect.
     [AvaloniaFact]
     public async Task Changes_are_pushed_and_connection_changes_ask_for_a_reconnect()
     {
@@ -61,7 +61,7 @@ public class SettingsTests
         await rig.SettingAsync("allow_foreign_subs", v => v.GetBoolean());
     }
 
-    // Job 12: routing files status and refresh; update check and download progress.
+    // Routing files status and refresh; update check and download progress.
     [AvaloniaFact]
     public async Task Geo_files_and_updates_are_reported()
     {
@@ -94,7 +94,7 @@ public class SettingsTests
         Assert.Equal("", rig.Main.UpdateProgressText);
     }
 
-    // Job 13: the diagnostics page shows the core's log.
+    // The diagnostics page shows the core's log.
     [AvaloniaFact]
     public async Task Diagnostics_show_the_core_log()
     {

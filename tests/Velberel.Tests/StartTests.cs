@@ -7,7 +7,7 @@ namespace Velberel.Tests;
 
 public class StartTests
 {
-    // Job 1: the window opens against the core; pages, font size, language, theme; close hides to the tray.
+    // The window opens against the core; pages, font size, language, theme; close hides to the tray.
     [AvaloniaFact]
     public async Task Window_opens_against_the_core_and_follows_the_settings()
     {

@@ -19,7 +19,7 @@ public class SubscriptionTests
         return path;
     }
 
-    // Job 4: a link behind an app's deep-link prefix, fetched from its provider; then one pasted.
+    // A link behind an app's deep-link prefix, fetched from its provider; then one pasted.
     [AvaloniaFact]
     public async Task Links_are_added_typed_or_pasted()
     {
@@ -57,7 +57,7 @@ public class SubscriptionTests
         Assert.Equal("This does not look like an AmneziaWG config or a list of links", sub.Message);
     }
 
-    // Job 5: the camera window reads a QR code and the link is added; a config is imported.
+    // The camera window reads a QR code and the link is added; a config is imported.
     [AvaloniaFact]
     public async Task Camera_scan_adds_the_link_and_a_config_is_imported()
     {
@@ -102,7 +102,7 @@ public class SubscriptionTests
         Assert.Null(QrScanner.DecodeBgra32(new byte[64 * 64 * 4], 64, 64));
     }
 
-    // Job 6: rows pick and remove; the info card; the QR of the active subscription.
+    // Rows pick and remove; the info card; the QR of the active subscription.
     [AvaloniaFact]
     public async Task Rows_pick_and_remove_and_the_card_shows_the_active_one()
     {
