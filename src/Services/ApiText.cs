@@ -6,7 +6,7 @@ namespace Velberel.UI.Services;
 /// <summary>
 /// English text for runtime values the API streams at us (STATUS_TEXT,
 /// API_TEXT). Exact phrase map + variable patterns live in
-/// ui_translations.json under "api_text" and are loaded from there.
+/// the core's i18n.dict reply under "api_text" and are loaded from there.
 /// </summary>
 public static class ApiText
 {

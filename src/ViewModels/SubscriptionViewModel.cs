@@ -52,7 +52,7 @@ public sealed partial class SubscriptionViewModel(MainViewModel main) : ViewMode
             // The country code is written as text only when there is no flag image for it, so the
             // country is still recognisable.
             // Картинки флага может не быть — тогда код страны перед названием,
-            // как в списке (ServerRow.FlagOrCode).
+            // как в списке серверов.
             if (!string.IsNullOrEmpty(srv.CountryCode) && FlagImageConverter.Load(srv.CountryCode) == null)
                 return srv.CountryCode + " · " + name;
             return name;
